@@ -1,0 +1,6 @@
+namespace AlveNo
+{
+    partial class DataBank
+    {
+    }
+}
