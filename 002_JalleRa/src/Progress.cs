@@ -453,7 +453,7 @@ namespace JalleRa
                     Directory.CreateDirectory(dest + @"\33");
                 copyResDir("AlveNoPython", dest);
 
-                string destExamples = State.evreRelRoot + @" \examples";
+                string destExamples = State.evreRelRoot + @"\examples";
                 copyResDir("examples", destExamples);
 
                 copyResDir("xlls", State.evreRelRoot + @"\xlls");
@@ -924,7 +924,9 @@ namespace JalleRa
         /// </summary>
         private void Progress_FormClosing(object sender, FormClosingEventArgs e)
         {
-            Application.Exit();
+            // Mono's Application.Exit raises FormClosing again without a re-entry guard.
+            if (e.CloseReason != CloseReason.ApplicationExitCall)
+                Application.Exit();
         }
 
         private void progressBar1_Click(object sender, EventArgs e)

@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Drives the forms as a user would: waits for a condition while pumping messages, and
+    /// answers a message box by clicking one of its buttons.
+    /// </summary>
+    static class Ui
+    {
+        public static void WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        public static T Control<T>(Control parent, string text = null) where T : Control
+        {
+            return parent.Controls.OfType<T>().First(c => text == null || c.Text == text);
+        }
+
+        static Form FindMessageBox()
+        {
+            try
+            {
+                return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// On another thread, waits for the next message box, clicks its button and hands back
+        /// its text; the task ends with null when no box came within the time.
+        /// </summary>
+        public static System.Threading.Tasks.Task<string> Answer(string button, int seconds = 30)
+        {
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                DateTime end = DateTime.Now.AddSeconds(seconds);
+                while (DateTime.Now < end)
+                {
+                    Form box = FindMessageBox();
+                    if (box != null && box.IsHandleCreated)
+                    {
+                        string text = null;
+                        box.Invoke((MethodInvoker)delegate
+                        {
+                            text = string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)) + " " + GetMessage(box);
+                            box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
+                        });
+                        return text;
+                    }
+                    Thread.Sleep(50);
+                }
+                return null;
+            });
+        }
+
+        static string GetMessage(Form box)
+        {
+            var field = box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            return field == null ? "" : (string)field.GetValue(box);
+        }
+    }
+}
