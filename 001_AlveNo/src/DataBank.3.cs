@@ -17,8 +17,6 @@ namespace AlveNo
     using System.Drawing.Imaging;
     using System.Windows.Forms;
     using System.Web;
-    using Tools = Microsoft.Office.Tools.Excel.Extensions;
-    using AlveNo.ClrManaged;
 
     internal partial class DataBank
     {

@@ -3,7 +3,6 @@
  * reads the count and finds the key's row, the second writes it.
  */
 using System.Runtime.InteropServices;
-using Microsoft.Vbe.Interop;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Tools.Excel;
 namespace AlveNo

@@ -18,33 +18,6 @@ namespace AlveNo
     partial class DataBank
     {
         /// <summary>
-        /// Workbook that every sheet lookup and new sheet goes through.
-        /// </summary>
-        private Excel.Workbook localWb;
-        /// <summary>
-        /// Worksheet references keyed by name; removeSheet and renameSheet empty it completely,
-        /// because after a delete or rename the entries for that sheet no longer match the
-        /// workbook.
-        /// </summary>
-        private Dictionary<string, Excel.Worksheet> sheetCache;
-        /// <summary>
-        /// Cached cells keyed by (sheet name, row, column), the same key shape excelQueue uses; the
-        /// clear and delete methods drop or shift these keys to match the sheet.
-        /// </summary>
-        private Dictionary<Tuple<string, int, int>, Tuple<Int64, string>> cellCache;
-        private Queue<Tuple<string, int, int>> excelQueue;
-        /// <summary>
-        /// Guards cellCache and excelQueue; the methods here always take it after callsLock, never
-        /// before.
-        /// </summary>
-        private object cacheLock;
-        /// <summary>
-        /// Serialises the public structural edits so that a delete or clear cannot interleave with
-        /// another.
-        /// </summary>
-        private object callsLock;
-
-        /// <summary>
         /// Reads the HasFormula property of the cell named by the (sheet, row, column) key,
         /// repeating the read while HandleCOMException returns false.
         /// </summary>

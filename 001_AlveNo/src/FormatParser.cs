@@ -16,14 +16,6 @@ using Newtonsoft.Json.Linq;
 namespace AlveNo
 {
     /// <summary>
-    /// Each member's numeric value is both the command id on the wire and the index into
-    /// PARSER.cmdParsers. New members therefore belong only at the end, each with a matching parser
-    /// entry.
-    /// </summary>
-    internal enum CMDTYPES{ Unrecognized, ReadTable, WriteTable, ReadCell, WriteCell, ReadRange, WriteRange, ChangeDefaultSheetName, GetWorksheetList, GetCellBackgroundColor, SetCellBackgroundColor, GetCellFontColor, SetCellFontColor, GetCellFontSize, SetCellFontSize, GetCellFontStyle, SetCellFontStyle, GetCellFormat,RunExcelFunction, GetActiveCell, SetActiveCell, GetActiveWorksheet, SetActiveWorksheet, JSON };
-
-
-    /// <summary>
     /// Filled by one parser per packet, and which fields are meaningful depends on type. Cell and
     /// formatting commands use x, y and worksheetName; SetCellFontStyle adds two numbers; JSON
     /// fills payload and content.

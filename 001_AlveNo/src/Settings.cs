@@ -12,6 +12,7 @@ using System;
 using System.Linq;
 using Microsoft.Win32;
 using System.Windows;
+using System.Windows.Forms;
 using System.IO;
 
 namespace AlveNo

@@ -1,0 +1,90 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using AlveNo;
+using JalleRa;
+using Microsoft.Office.Interop.Excel;
+using Microsoft.Office.Tools.Ribbon;
+using Microsoft.Win32;
+
+namespace Tests
+{
+    /// <summary>
+    /// The add-in started in the stand-in Excel as the Excel host starts it, after the installer
+    /// has installed it once per test run (Python 2.7 registered at a folder holding the
+    /// python.exe stand-ins).
+    /// </summary>
+    sealed class AddIn : IDisposable
+    {
+        public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "alveno-addin-" + Guid.NewGuid().ToString("N")) + "/";
+        public static string Python { get { return Root + "python27/"; } }
+        static bool installed;
+
+        public readonly Application Excel = new Application();
+        public readonly Workbook Book;
+        public readonly EvreRelMain Main;
+        public readonly EvreRelRibbon Ribbon;
+
+        public static void Install()
+        {
+            if (installed) return;
+            Directory.CreateDirectory(Python);
+            foreach (string exe in new[] { "python.exe", "pythonw.exe" })
+                File.Copy(Repo + "/stubs/python/" + exe, Python + exe, true);
+            Process.Start("chmod", "+x " + Python + "python.exe " + Python + "pythonw.exe").WaitForExit();
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Python\PythonCore\2.7\InstallPath").SetValue("", Python);
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\AlveNo", false);
+            State.evreRelRoot = Root + @"AlveNo\";
+            new Progress().installation();
+            installed = true;
+        }
+
+        /// <summary>
+        /// Without the UDF server, its program is taken away first, so that a test can play the
+        /// server on its port.
+        /// </summary>
+        public AddIn(bool udfServer = true)
+        {
+            Install();
+            string server = Root + "AlveNo/AlveNoPython/27/iron_udf_server.pyc";
+            if (!udfServer && File.Exists(server)) File.Move(server, server + ".away");
+            if (udfServer && File.Exists(server + ".away")) File.Move(server + ".away", server);
+
+            Book = Excel.AddWorkbook("Book1.xlsx");
+            Excel.ActiveWorkbook = Book;
+            Main = new EvreRelMain(new Microsoft.Office.Tools.Excel.ApplicationFactory(), Excel);
+            Ribbon = (EvreRelRibbon)Main.CreateRibbonObjects()[0];
+            Main.OnStartup();
+            Ribbon.RaiseLoad();
+            Book.Activate();
+        }
+
+        public void Dispose()
+        {
+            Main.OnShutdown();
+        }
+
+        public string[] ScriptList()
+        {
+            return Ribbon.dropDown1.Items.Select(i => i.Label).ToArray();
+        }
+
+        /// <summary>
+        /// Opens a script's control and exec connections and returns them with the first reply.
+        /// </summary>
+        public Tuple<Socket, Socket, byte[]> Connect()
+        {
+            var control = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            control.Connect("127.0.0.1", Main.getServerPort());
+            var exec = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            exec.Connect("127.0.0.1", Main.getServerPort());
+            control.ReceiveTimeout = exec.ReceiveTimeout = 10000;
+            var reply = new byte[4];
+            control.Receive(reply);
+            return Tuple.Create(control, exec, reply);
+        }
+    }
+}
