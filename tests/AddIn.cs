@@ -21,16 +21,19 @@ namespace Tests
         public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "alveno-addin-" + Guid.NewGuid().ToString("N")) + "/";
         public static string Python { get { return Root + "python27/"; } }
-        static bool installed;
 
         public readonly Application Excel = new Application();
         public readonly Workbook Book;
         public readonly EvreRelMain Main;
         public readonly EvreRelRibbon Ribbon;
 
+        /// <summary>
+        /// Installs again whenever another test has changed the install in the registry.
+        /// </summary>
         public static void Install()
         {
-            if (installed) return;
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\AlveNo");
+            if (key != null && (string)key.GetValue("AlveNoPath") == Root + @"AlveNo\" && JalleRa.State.evreRelRoot == Root + @"AlveNo\") return;
             Directory.CreateDirectory(Python);
             foreach (string exe in new[] { "python.exe", "pythonw.exe" })
                 File.Copy(Repo + "/stubs/python/" + exe, Python + exe, true);
@@ -39,7 +42,6 @@ namespace Tests
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\AlveNo", false);
             State.evreRelRoot = Root + @"AlveNo\";
             new Progress().installation();
-            installed = true;
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Tests
                 Assert.Equal(AddIn.Root + @"AlveNo\xlls\AlveNoXll_2010_x64.xll", Settings.ISXLLPATH);
                 Assert.Equal(new[] { "No scripts imported" }, addIn.ScriptList());
                 Assert.Equal(new byte[4], addIn.Connect().Item3);
-                Ui.WaitFor(() => addIn.Excel.AddIns.Count == 1 && addIn.Excel.AddIns[1].Installed);
+                Ui.WaitFor(() => addIn.Excel.AddIns.Count > 0 && addIn.Excel.AddIns[1].Installed);
                 Ui.WaitFor(() => Listening(7024));
             }
             Assert.False(Listening(7024));

@@ -307,7 +307,8 @@ namespace Microsoft.Office.Interop.Excel
                     r2 = m.Groups[4].Value == "" ? MaxRows : int.Parse(m.Groups[4].Value);
                     c2 = m.Groups[3].Value == "" ? MaxColumns : ColumnNumber(m.Groups[3].Value);
                 }
-                if (r1 < 1 || c1 < 1 || (m.Groups[1].Value == "" && m.Groups[4].Value != "" && m.Groups[2].Value == ""))
+                bool cell = m.Groups[1].Value != "" && m.Groups[2].Value != "";
+                if (r1 < 1 || c1 < 1 || (!cell && !m.Groups[3].Success) || (m.Groups[3].Success && (m.Groups[1].Value == "") != (m.Groups[3].Value == "")))
                     throw Errors.Fail("Bad range " + address);
                 areas.Add(new[] { Math.Min(r1, r2), Math.Min(c1, c2), Math.Max(r1, r2), Math.Max(c1, c2) });
             }
