@@ -51,7 +51,7 @@ namespace Microsoft.Office.Interop.Excel
             var wb = new Workbook(this, name);
             for (int i = 1; i <= sheets; i++)
                 wb.Worksheets.Add(After: wb.Worksheets.Count > 0 ? wb.Worksheets[wb.Worksheets.Count] : null).Name = "Sheet" + i;
-            wb.Worksheets[1].Activate();
+            if (sheets > 0) wb.Worksheets[1].Activate();
             Workbooks.Add(wb);
             return wb;
         }

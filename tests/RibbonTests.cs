@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Linq;
+using AlveNo;
+using Microsoft.Office.Interop.Excel;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The ribbon's script jobs, raised as the host raises them, with scripts run by the
+    /// installed scriptStarter under the python.exe stand-in.
+    /// </summary>
+    public class RibbonTests : IDisposable
+    {
+        readonly AddIn addIn = new AddIn();
+        readonly string folder = Path.Combine(Path.GetTempPath(), "alveno-scripts-" + Guid.NewGuid().ToString("N")) + "/";
+
+        public RibbonTests()
+        {
+            Directory.CreateDirectory(folder + "other");
+        }
+
+        public void Dispose()
+        {
+            addIn.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        string Write(string name, string text)
+        {
+            File.WriteAllText(folder + name, text);
+            return folder + name;
+        }
+
+        void Import(string path)
+        {
+            var dialog = Ui.Answer("Open", path);
+            Ui.Act(() => addIn.Ribbon.importButton.PerformClick());
+            Assert.NotNull(dialog.Result);
+        }
+
+        /// <summary>Clicks a button whose handler answers with a message box, and returns its text.</summary>
+        string ClickAnsweringOk(Microsoft.Office.Tools.Ribbon.RibbonButton button)
+        {
+            var box = Ui.Answer("OK");
+            Ui.Act(() => button.PerformClick());
+            return box.Result;
+        }
+
+        [Fact]
+        public void ImportedScriptsAreListedWithTheirOwnNamesAndRemoved()
+        {
+            Import(Write("a.py", ""));
+            Import(Write("other/a.py", ""));
+            Assert.Equal(new[] { "a.py", "a.py (1)" }, addIn.ScriptList());
+
+            addIn.Ribbon.dropDown1.Pick("a.py");
+            addIn.Ribbon.removeButton.PerformClick();
+            Assert.Equal(new[] { "a.py (1)" }, addIn.ScriptList());
+            addIn.Ribbon.removeButton.PerformClick();
+            Assert.Equal(new[] { "No scripts imported" }, addIn.ScriptList());
+        }
+
+        [Fact]
+        public void RunningAScriptChangesTheWorkbook()
+        {
+            Import(Write("writer.py", "command(2, '', 1, 1, 'ran from ' + workbook)\n"));
+            addIn.Ribbon.dropDown1.Pick("writer.py");
+            addIn.Ribbon.buttonRunScript.PerformClick();
+            Worksheet sheet = addIn.Book.Worksheets["Sheet1"];
+            Ui.WaitFor(() => Equals(sheet.Cells[1, 1].Value, "ran from Book1.xlsx"));
+        }
+
+        [Fact]
+        public void ARunningScriptIsNotStartedTwiceAndStopsOnce()
+        {
+            Import(Write("sleeper.py", "import time\ntime.sleep(60)\n"));
+            addIn.Ribbon.dropDown1.Pick("sleeper.py");
+            addIn.Ribbon.buttonRunScript.PerformClick();
+            Assert.Contains("already running", ClickAnsweringOk(addIn.Ribbon.buttonRunScript));
+
+            addIn.Ribbon.buttonStopScript.PerformClick();
+            System.Threading.Thread.Sleep(1000);
+            Assert.Contains("not running", ClickAnsweringOk(addIn.Ribbon.buttonStopScript));
+            addIn.Ribbon.removeButton.PerformClick();
+            Assert.Contains("import a script first", ClickAnsweringOk(addIn.Ribbon.buttonRunScript));
+        }
+
+        [Fact]
+        public void TheScriptListIsSavedInTheHiddenSheetAndReadBackWhenTheWorkbookIsOpened()
+        {
+            Import(Write("kept.py", ""));
+            addIn.Ribbon.dropDown1.Pick("kept.py");
+            Import(Write("dropped.py", ""));
+            addIn.Ribbon.dropDown1.Pick("dropped.py");
+            addIn.Ribbon.removeButton.PerformClick();
+            Assert.True(addIn.Excel.Save(addIn.Book));
+
+            Worksheet hidden = addIn.Book.Worksheets["_evrerel_data_"];
+            Assert.Equal(XlSheetVisibility.xlSheetVeryHidden, hidden.Visible);
+            Assert.Equal("Sheet1", addIn.Excel.ActiveSheet.Name);
+
+            // The saved file opened again: the same cells in a new workbook.
+            Workbook reopened = addIn.Excel.AddWorkbook("Book1.xlsx", 0);
+            foreach (Worksheet ws in addIn.Book.Worksheets)
+            {
+                Worksheet copy = reopened.Worksheets.Add(After: reopened.Worksheets.Count > 0 ? reopened.Worksheets[reopened.Worksheets.Count] : null);
+                copy.Name = ws.Name;
+                foreach (Range c in ws.Cells) copy.Cells[c.Row, c.Column].Value = c.Value;
+                copy.Visible = ws.Visible;
+            }
+            reopened.Activate();
+            Assert.Equal(new[] { "kept.py" }, addIn.ScriptList());
+            Assert.Equal(folder + "kept.py", ScriptManager.GetScriptPath(reopened, "kept.py"));
+        }
+    }
+}
