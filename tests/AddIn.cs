@@ -34,6 +34,7 @@ namespace Tests
         {
             RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\AlveNo");
             if (key != null && (string)key.GetValue("AlveNoPath") == Root + @"AlveNo\" && JalleRa.State.evreRelRoot == Root + @"AlveNo\") return;
+            if (Directory.Exists(Python + "Lib")) Directory.Delete(Python + "Lib", true);
             Directory.CreateDirectory(Python);
             foreach (string exe in new[] { "python.exe", "pythonw.exe" })
                 File.Copy(Repo + "/stubs/python/" + exe, Python + exe, true);
