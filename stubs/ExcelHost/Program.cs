@@ -63,6 +63,8 @@ static class Program
         {
             switch (words[0])
             {
+                case "ribbon":
+                    break;
                 case "click":
                     string name = line.Substring(6).Trim();
                     ribbon.Controls().OfType<RibbonButton>().First(b => b.Name == name || b.Label == name).PerformClick();
