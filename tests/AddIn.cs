@@ -53,14 +53,21 @@ namespace Tests
         {
             Install();
             string server = Root + "AlveNo/AlveNoPython/27/iron_udf_server.pyc";
-            if (!udfServer && File.Exists(server)) File.Move(server, server + ".away");
-            if (udfServer && File.Exists(server + ".away")) File.Move(server + ".away", server);
+            if (!udfServer && File.Exists(server)) { File.Delete(server + ".away"); File.Move(server, server + ".away"); }
+            if (udfServer && File.Exists(server + ".away")) { File.Delete(server); File.Move(server + ".away", server); }
 
             Book = Excel.AddWorkbook("Book1.xlsx");
             Excel.ActiveWorkbook = Book;
             Main = new EvreRelMain(new Microsoft.Office.Tools.Excel.ApplicationFactory(), Excel);
             Ribbon = (EvreRelRibbon)Main.CreateRibbonObjects()[0];
             Main.OnStartup();
+            // Shut-down closes only the listeners already made; a test that stops the add-in at
+            // once waits for them, so none is left holding the fixed ports.
+            foreach (string listener in new[] { "udfGlobalSocket", "xllGlobalSocket" })
+            {
+                var field = typeof(XllConnector).GetField(listener, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                Ui.WaitFor(() => field.GetValue(Main.xllConn) != null);
+            }
             Ribbon.RaiseLoad();
             Book.Activate();
         }

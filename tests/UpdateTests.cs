@@ -36,7 +36,7 @@ namespace Tests
                 int removes = Stats.hitsRemove;
                 addIn.Ribbon.removeButton.PerformClick();
                 Ui.WaitFor(() => server.Printed("&shr=" + (removes + 1) + "&"));
-                Assert.True(server.Printed("/updates?id=" + Settings.ISUSERID + "&version=" + Stats.GetVersionNumber()));
+                Assert.True(server.Printed("&version=" + Stats.GetVersionNumber() + "&she="));
                 Ui.WaitFor(() => Equals(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\AlveNo").GetValue("shr"), removes + 1));
 
                 using (new UpdateServer(Stats.GetVersionNumber()))
