@@ -69,7 +69,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CancelEndsTheProgramBeforeOrAfterTheInstallation()
+        public void CancelEndsTheProgramWhileTheInstallationRunsToItsEnd()
         {
             RunProgram(intro => Ui.Control<Button>(intro, "Cancel").PerformClick());
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\AlveNo"));
@@ -77,11 +77,9 @@ namespace Tests
             RunProgram(intro =>
             {
                 Ui.Control<Button>(intro, "Install").PerformClick();
-                Form progress = Application.OpenForms.OfType<Progress>().Single();
-                Ui.WaitFor(() => Ui.Control<Button>(progress).Text == "Done!");
-                Ui.Control<Button>(progress).PerformClick();
+                Ui.Control<Button>(Application.OpenForms.OfType<Progress>().Single(), "Cancel").PerformClick();
             });
-            Assert.True(File.Exists(python + "Lib/site-packages/QuantLib/__init__.py"));
+            Ui.WaitFor(() => File.Exists(python + "Lib/site-packages/QuantLib/__init__.py"));
         }
 
         /// <summary>

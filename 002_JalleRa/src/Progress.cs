@@ -45,7 +45,9 @@ namespace JalleRa
         public void setProgressBar(int part)
         {
             //9 parts in total
-            if (this.InvokeRequired)
+            // Once the window is closed there is no handle to invoke on (Mono still reports
+            // InvokeRequired then); the value is set directly inside the try below.
+            if (this.InvokeRequired && this.IsHandleCreated)
             {
                 // Called from the worker thread. BeginInvoke queues the same call on the UI thread
                 // and returns at once, so the worker never waits on the UI.
@@ -71,7 +73,7 @@ namespace JalleRa
         {
             // Same marshalling as setProgressBar. The button text may only be changed on the UI
             // thread.
-            if (this.InvokeRequired)
+            if (this.InvokeRequired && this.IsHandleCreated)
             {
                 this.BeginInvoke((MethodInvoker)delegate { setDone(); });
                 return;
