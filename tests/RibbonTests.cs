@@ -114,5 +114,46 @@ namespace Tests
             Assert.Equal(new[] { "kept.py" }, addIn.ScriptList());
             Assert.Equal(folder + "kept.py", ScriptManager.GetScriptPath(reopened, "kept.py"));
         }
+    
+        [Fact]
+        public void ThePythonShellIsConnectedToTheWorkbook()
+        {
+            // A site hook in the shell's interpreter uses its connection once the shell ends.
+            Write("sitecustomize.py", "import atexit, __main__\n"
+                + "atexit.register(lambda: hasattr(__main__, 'command') and __main__.command(2, '', 1, 1, __main__.sheet + ' ' + __main__.workbook))\n");
+            Environment.SetEnvironmentVariable("PYTHONPATH", folder);
+            try
+            {
+                addIn.Ribbon.buttonPythonShell.PerformClick();
+                Worksheet sheet = addIn.Book.Worksheets["Sheet1"];
+                Ui.WaitFor(() => Equals(sheet.Cells[1, 1].Value, "Sheet1 Book1.xlsx"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PYTHONPATH", null);
+            }
+        }
+
+        [Fact]
+        public void TheEditorOpensTheInstructionsInIdle()
+        {
+            addIn.Ribbon.buttonEditor.PerformClick();
+            var editor = addIn.Main.editorProcesses.Single();
+            Assert.False(editor.WaitForExit(3000));
+            editor.Kill();
+        }
+
+        [Fact]
+        public void TheHelpPagesAreOpenedOrTheFailureIsShown()
+        {
+            int docs = Stats.hitsDocs, live = Stats.hitsLive;
+            var box = Ui.Answer("OK", seconds: 5);
+            Ui.Act(() => addIn.Ribbon.buttonDocs.PerformClick());
+            Assert.True(box.Result == null || box.Result.Contains("Failed to open documentation"));
+            box = Ui.Answer("OK", seconds: 5);
+            Ui.Act(() => addIn.Ribbon.liveHelp.PerformClick());
+            Assert.True(box.Result == null || box.Result.Contains("Failed to open live help"));
+            Assert.Equal(new[] { docs + 1, live + 1 }, new[] { Stats.hitsDocs, Stats.hitsLive });
+        }
     }
 }

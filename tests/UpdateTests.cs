@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
@@ -54,8 +55,8 @@ namespace Tests
             using (new UpdateServer("209912310000"))
             using (var addIn = new AddIn())
             {
-                var form = new SettingForm();
-                form.Show();
+                addIn.Ribbon.buttonSettings.PerformClick();
+                var form = System.Windows.Forms.Application.OpenForms.OfType<SettingForm>().Single();
                 Assert.Equal("Version: " + Stats.GetVersionNumber(), form.versionLabel.Text);
                 form.checkButton.PerformClick();
                 Assert.Equal("A new version is available: 209912310000", form.serverLabel.Text);
