@@ -62,7 +62,8 @@ namespace AlveNo
             string serverVersion = Stats.ReadServerVersion();
             if (serverVersion == null || serverVersion == "")
                 serverLabel.Text = "Could not reach the update server";
-            else if (Stats.isNewVersion(serverVersion, Stats.GetVersionNumber()))
+            // Build strings start yyyyMMdd, so a later build's date sorts after this one's.
+            else if (serverVersion.Length >= 12 && string.CompareOrdinal(serverVersion.Substring(0, 8), Stats.GetVersionNumber().Substring(0, 8)) > 0)
                 serverLabel.Text = "A new version is available: " + serverVersion;
             else
                 serverLabel.Text = "You have the newest version (" + serverVersion + ")";

@@ -337,7 +337,7 @@ namespace AlveNo
         /// true only if the new date is later. For example, "20150310..." against "20150228..." has
         /// equal years and month 3 &gt; 2, so the result is true; equal dates give false.
         /// </summary>
-        internal static bool isNewVersion(string newVersion, string oldVersion)
+        private static bool isNewVersion(string newVersion, string oldVersion)
         {
             bool answer = false;
             // Null or strings shorter than 12 characters count as not newer, so an empty or failed
