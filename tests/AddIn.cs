@@ -75,6 +75,10 @@ namespace Tests
         public void Dispose()
         {
             Main.OnShutdown();
+            // Mono keeps a file dialog's window for its next showing; the test thread that showed
+            // it is gone, and Application.Exit in a later test would try to close it.
+            var dialog = typeof(EvreRelRibbon).GetField("openFileDialog1", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            ((IDisposable)dialog.GetValue(Ribbon)).Dispose();
         }
 
         public string[] ScriptList()

@@ -14,12 +14,12 @@ namespace Tests
     /// </summary>
     static class Ui
     {
-        public static void WaitFor(Func<bool> condition, int seconds = 30)
+        public static void WaitFor(Func<bool> condition, int seconds = 30, string what = "")
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
             {
-                Assert.True(DateTime.Now < end, "timed out");
+                Assert.True(DateTime.Now < end, "timed out " + what);
                 Application.DoEvents();
                 Thread.Sleep(20);
             }

@@ -25,24 +25,30 @@ namespace Tests
         [Fact]
         public void ThePingShowsNewerEqualAndUnreachableBuildsOnTheSettingsButton()
         {
+            // Ping threads of add-ins that earlier tests started share Stats' status: with no
+            // server to reach, their next ping fails and they wait ten minutes.
+            Thread.Sleep(6000);
+            // As in a new process: no registry error yet (another test's install removed the
+            // key for a while), status OK, and retries a millisecond "minute" apart.
+            typeof(Stats).GetField("errors", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
             minute.SetValue(null, 1);
             Stats.STATUS = Stats.PINGSTATUS.OK;
             using (var server = new UpdateServer("209912310000"))
             using (var addIn = new AddIn())
             {
                 var button = addIn.Ribbon.buttonSettings;
-                Ui.WaitFor(() => button.Image != null && button.Image == Stats.buttonArrow);
+                Ui.WaitFor(() => button.Image != null && button.Image == Stats.buttonArrow, what: "new version");
                 Assert.Equal("A new version of AlveNo is available. Click to update", button.SuperTip);
 
                 int removes = Stats.hitsRemove;
                 addIn.Ribbon.removeButton.PerformClick();
-                Ui.WaitFor(() => server.Printed("&shr=" + (removes + 1) + "&"));
+                Ui.WaitFor(() => server.Printed("&shr=" + (removes + 1) + "&"), what: "counter query");
                 Assert.True(server.Printed("&version=" + Stats.GetVersionNumber() + "&she="));
-                Ui.WaitFor(() => Equals(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\AlveNo").GetValue("shr"), removes + 1));
+                Ui.WaitFor(() => Equals(Registry.CurrentUser.OpenSubKey(@"SOFTWARE\AlveNo\").GetValue("shr"), removes + 1), what: "counter saved");
 
                 using (new UpdateServer(Stats.GetVersionNumber()))
-                    Ui.WaitFor(() => button.Image == Stats.buttonOk);
-                Ui.WaitFor(() => button.Image == Stats.buttonExcl);
+                    Ui.WaitFor(() => button.Image == Stats.buttonOk, what: "same version");
+                Ui.WaitFor(() => button.Image == Stats.buttonExcl, what: "no server");
                 Assert.StartsWith("Couldn't check for new updates", button.SuperTip);
             }
         }
