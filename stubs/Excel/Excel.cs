@@ -21,7 +21,6 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlUnderlineStyle { xlUnderlineStyleDouble = -4119, xlUnderlineStyleNone = -4142, xlUnderlineStyleSingle = 2 }
     public enum XlCellType { xlCellTypeConstants = 2, xlCellTypeFormulas = -4123, xlCellTypeBlanks = 4 }
     public enum XlInsertShiftDirection { xlShiftDown = -4121, xlShiftToRight = -4161 }
-    public enum XlDeleteShiftDirection { xlShiftToLeft = -4159, xlShiftUp = -4162 }
 
     public delegate void AppEvents_WorkbookActivateEventHandler(Workbook Wb);
     public delegate void AppEvents_WorkbookBeforeSaveEventHandler(Workbook Wb, bool SaveAsUI, ref bool Cancel);
@@ -96,7 +95,6 @@ namespace Microsoft.Office.Interop.Excel
     public class AddIn
     {
         public string Name;
-        public string FullName;
         public bool Installed;
     }
 
@@ -110,7 +108,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (!File.Exists(Filename))
                 throw Errors.Fail("Cannot find " + Filename);
-            var addIn = new AddIn { Name = Path.GetFileName(Filename), FullName = Filename };
+            var addIn = new AddIn { Name = Path.GetFileName(Filename) };
             lock (list) list.Add(addIn);
             return addIn;
         }
@@ -200,7 +198,6 @@ namespace Microsoft.Office.Interop.Excel
     public class PivotTables : IEnumerable
     {
         public readonly List<PivotTable> List = new List<PivotTable>();
-        public int Count { get { return List.Count; } }
         public IEnumerator GetEnumerator() { return List.GetEnumerator(); }
     }
 
@@ -211,7 +208,7 @@ namespace Microsoft.Office.Interop.Excel
         public readonly Font Font = new Font();
         public readonly Interior Interior = new Interior();
         public readonly Style Style = new Style();
-        public double Width = 8.43, Height = 15;
+        public double Width = 8.43;
     }
 
     public class Font

@@ -66,8 +66,6 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public class RibbonControl : RibbonComponent
     {
-        public bool ShowLabel { get; set; } = true;
-
         internal RibbonControlEventArgs Args() { return new RibbonControlEventArgs { Control = this }; }
     }
 
