@@ -24,7 +24,6 @@ namespace AlveNo
         /// </summary>
         public List<Process> editorProcesses;
 
-        private Socket scriptServerSocket;
         private int serverPort;
         private DataBankPool dbPool;
 
@@ -37,7 +36,7 @@ namespace AlveNo
             XllConnector.LoadXLLAsync();
 
             // Port 0 lets the system pick a free port; scripts are told it on their command line.
-            scriptServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket scriptServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             scriptServerSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
             scriptServerSocket.Listen(10);
             serverPort = ((IPEndPoint)scriptServerSocket.LocalEndPoint).Port;

@@ -420,9 +420,9 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        IEnumerable<Cell> StoredCells(bool create)
+        IEnumerable<Cell> StoredCells()
         {
-            return Addresses().Select(p => Worksheet.GetCell(p[0], p[1], create)).Where(c => c != null).ToList();
+            return Addresses().Select(p => Worksheet.GetCell(p[0], p[1], false)).Where(c => c != null).ToList();
         }
 
         public IEnumerator GetEnumerator()
@@ -442,7 +442,7 @@ namespace Microsoft.Office.Interop.Excel
             return value;
         }
 
-        void SetOne(int r, int c, object value, bool asFormula)
+        void SetOne(int r, int c, object value)
         {
             Cell cell = Worksheet.GetCell(r, c, true);
             string text = value as string;
@@ -487,7 +487,7 @@ namespace Microsoft.Office.Interop.Excel
                         int i = p[0] - Row + block.GetLowerBound(0), j = p[1] - Column + block.GetLowerBound(1);
                         v = i <= block.GetUpperBound(0) && j <= block.GetUpperBound(1) ? block[i, j] : null;
                     }
-                    SetOne(p[0], p[1], v, false);
+                    SetOne(p[0], p[1], v);
                 }
             }
         }
@@ -501,7 +501,7 @@ namespace Microsoft.Office.Interop.Excel
                 if (c.Formula != null) return c.Formula;
                 return c.Value == null ? "" : Convert.ToString(c.Value, CultureInfo.InvariantCulture);
             }
-            set { foreach (var p in Addresses().ToList()) SetOne(p[0], p[1], value, true); }
+            set { foreach (var p in Addresses().ToList()) SetOne(p[0], p[1], value); }
         }
 
         public dynamic HasFormula
@@ -567,7 +567,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Sets column widths and row heights to fit the text of the stored cells.</summary>
         public dynamic AutoFit()
         {
-            foreach (Cell c in StoredCells(false))
+            foreach (Cell c in StoredCells())
                 c.Width = Math.Max(8.43, Convert.ToString(c.Value ?? c.Formula).Length + 1);
             return true;
         }
