@@ -32,16 +32,19 @@ namespace Tests
             Directory.Delete(root, true);
         }
 
-        static string SetupRecords()
+        static readonly string setupLog = Path.Combine(Path.GetTempPath(), "setup-standin.log");
+
+        static int LinesWith(string file, string text)
         {
-            string log = Path.Combine(Path.GetTempPath(), "setup-standin.log");
-            return File.Exists(log) ? File.ReadAllText(log) : "";
+            return File.Exists(file) ? File.ReadAllLines(file).Count(l => l.Contains(text)) : 0;
         }
 
         [Fact]
         public void InstallFromTheIntroWindowRunsEveryStepToDone()
         {
-            int setupRuns = SetupRecords().Split('\n').Count(l => l.Contains("setup.exe"));
+            int setupRuns = LinesWith(setupLog, "setup.exe");
+            string manifestReRead = "ismanifest = " + Path.Combine(Path.GetTempPath(), "AlveNo.vsto|vstolocal");
+            int manifestsReRead = LinesWith(State.LOGFILE, manifestReRead);
             var intro = new IntroForm();
             intro.Show();
             Ui.Control<CheckBox>(intro).Checked = false;
@@ -62,7 +65,8 @@ namespace Tests
             Assert.True(File.Exists(root + "/AlveNo/AlveNoPython/27/scriptStarter.pyc"));
             Assert.True(File.Exists(root + "/AlveNo/editor/2/idlelib/idle.py"));
             Assert.True(File.Exists(python + "Lib/site-packages/QuantLib/__init__.py"));
-            Assert.Equal(setupRuns + 1, SetupRecords().Split('\n').Count(l => l.Contains("setup.exe")));
+            Assert.Equal(setupRuns + 1, LinesWith(setupLog, "setup.exe"));
+            Assert.Equal(manifestsReRead + 1, LinesWith(State.LOGFILE, manifestReRead));
             Assert.Contains("Python already installed; path = " + python, File.ReadAllText(State.LOGFILE));
             progress.Dispose();
             intro.Dispose();
