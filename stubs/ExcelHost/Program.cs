@@ -2,9 +2,13 @@
  * Stand-in for Excel as the add-in's host: creates the stand-in Excel with one workbook, creates
  * and starts the add-in as the VSTO runtime does, activates the workbook, then takes typed
  * commands (type "help"). The XLL's commands ironreg and iron are in the macro table once the
- * XLL is added. Commands run on the window thread, as Office raises ribbon events.
+ * XLL is added. Commands run on the window thread, as Office raises ribbon events. "save" also
+ * writes the workbook to Book1.xlsx.txt in the current folder (a line per sheet, then a line per
+ * cell: row, column, formula, tab-separated), and the next start opens it from there.
  */
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -23,10 +27,10 @@ static class Program
     static void Main()
     {
         excel = new Application();
-        Workbook book = excel.AddWorkbook("Book1.xlsx");
+        Workbook book = Open("Book1.xlsx");
         excel.ActiveWorkbook = book;
-        excel.Macros["ironreg"] = args => { Console.WriteLine("XLL ironreg " + args[0]); return "ok"; };
-        excel.Macros["iron"] = args => { Console.WriteLine("XLL iron " + args[0]); return "ok"; };
+        excel.Macros["ironreg"] = args => { Console.WriteLine("XLL ironreg " + string.Join(" ", args)); return "ok"; };
+        excel.Macros["iron"] = args => { Console.WriteLine("XLL iron " + string.Join(" ", args)); return "ok"; };
 
         addIn = new EvreRelMain(new Microsoft.Office.Tools.Excel.ApplicationFactory(), excel);
         ribbon = addIn.CreateRibbonObjects()[0];
@@ -89,7 +93,10 @@ static class Program
                     }
                     return;
                 case "save":
-                    Console.WriteLine(excel.Save(excel.ActiveWorkbook) ? "saved" : "save cancelled");
+                    if (!excel.Save(excel.ActiveWorkbook))
+                        Console.WriteLine("save cancelled");
+                    else
+                        Console.WriteLine("saved to " + SaveToFile(excel.ActiveWorkbook));
                     break;
                 case "quit":
                     addIn.OnShutdown();
@@ -105,6 +112,43 @@ static class Program
             Console.WriteLine("error: " + e.Message);
         }
         ShowRibbon();
+    }
+
+    /// <summary>The first line names the active sheet; "sheet NAME VISIBILITY" starts each sheet.</summary>
+    static string SaveToFile(Workbook book)
+    {
+        var lines = new List<string> { book.ActiveSheet.Name };
+        foreach (Worksheet ws in book.Worksheets)
+        {
+            lines.Add("sheet\t" + ws.Name + "\t" + (int)ws.Visible);
+            foreach (Range c in ws.Cells)
+                lines.Add(c.Row + "\t" + c.Column + "\t" + c.Formula);
+        }
+        File.WriteAllLines(book.Name + ".txt", lines);
+        return Path.GetFullPath(book.Name + ".txt");
+    }
+
+    static Workbook Open(string name)
+    {
+        if (!File.Exists(name + ".txt"))
+            return excel.AddWorkbook(name);
+        Workbook book = excel.AddWorkbook(name, 0);
+        string[] lines = File.ReadAllLines(name + ".txt");
+        Worksheet ws = null;
+        foreach (string[] fields in lines.Skip(1).Select(l => l.Split(new[] { '\t' }, 3)))
+        {
+            if (fields[0] == "sheet")
+            {
+                ws = book.Worksheets.Add(After: ws);
+                ws.Name = fields[1];
+                ws.Visible = (XlSheetVisibility)int.Parse(fields[2]);
+            }
+            else
+                ws.Cells[int.Parse(fields[0]), int.Parse(fields[1])].Formula = fields[2];
+        }
+        book.Worksheets[lines[0]].Activate();
+        Console.WriteLine("opened " + Path.GetFullPath(name + ".txt"));
+        return book;
     }
 
     static Range Cell(string address)
