@@ -124,16 +124,18 @@ static class Program
             foreach (Range c in ws.Cells)
                 lines.Add(c.Row + "\t" + c.Column + "\t" + c.Formula);
         }
-        File.WriteAllLines(book.Name + ".txt", lines);
-        return Path.GetFullPath(book.Name + ".txt");
+        string file = Path.GetFullPath(book.Name + ".txt");
+        File.WriteAllLines(file, lines);
+        return file;
     }
 
     static Workbook Open(string name)
     {
-        if (!File.Exists(name + ".txt"))
+        string file = Path.GetFullPath(name + ".txt");
+        if (!File.Exists(file))
             return excel.AddWorkbook(name);
         Workbook book = excel.AddWorkbook(name, 0);
-        string[] lines = File.ReadAllLines(name + ".txt");
+        string[] lines = File.ReadAllLines(file);
         Worksheet ws = null;
         foreach (string[] fields in lines.Skip(1).Select(l => l.Split(new[] { '\t' }, 3)))
         {
@@ -147,7 +149,7 @@ static class Program
                 ws.Cells[int.Parse(fields[0]), int.Parse(fields[1])].Formula = fields[2];
         }
         book.Worksheets[lines[0]].Activate();
-        Console.WriteLine("opened " + Path.GetFullPath(name + ".txt"));
+        Console.WriteLine("opened " + file);
         return book;
     }
 
