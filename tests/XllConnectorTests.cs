@@ -108,12 +108,14 @@ namespace Tests
         {
             string functions = AddIn.Root + "functions.py";
             File.WriteAllText(functions, "");
+            int rebuilds = addIn.Excel.FullRebuilds;
             var dialog = Ui.Answer("Open", functions);
             Ui.Act(() => addIn.Ribbon.importButton.PerformClick());
             Assert.NotNull(dialog.Result);
             var loaded = Receive(call);
             Assert.Equal("load_file", loaded["action"]);
             Assert.Equal(functions, loaded["path"]);
+            Ui.WaitFor(() => addIn.Excel.FullRebuilds > rebuilds, what: "the recalculation after load_file");
 
             addIn.Ribbon.dropDown1.Pick("functions.py");
             addIn.Ribbon.removeButton.PerformClick();
