@@ -68,6 +68,9 @@ namespace Tests
             Assert.Equal(setupRuns + 1, LinesWith(setupLog, "setup.exe"));
             Assert.Equal(manifestsReRead + 1, LinesWith(State.LOGFILE, manifestReRead));
             Assert.Contains("Python already installed; path = " + python, File.ReadAllText(State.LOGFILE));
+            RegistryKey prompting = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\MICROSOFT\.NETFramework\Security\TrustManager\PromptingLevel");
+            Assert.Equal(new object[] { "Enabled", "AuthenticodeRequired", "Disabled" },
+                new[] { prompting.GetValue("MyComputer"), prompting.GetValue("Internet"), prompting.GetValue("UntrustedSites") });
             progress.Dispose();
             intro.Dispose();
         }

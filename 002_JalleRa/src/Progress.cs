@@ -233,6 +233,7 @@ namespace JalleRa
                         copyRegRecursively(source.OpenSubKey(subkey), newsub);
                         newsub.Close();
                     }
+                    else existing.Close();
 
                 }
                 target.Close();
@@ -374,7 +375,8 @@ namespace JalleRa
                         dest.Close();
 
                         //copy python - WOW or something for each user. for admin - it will set the right values
-                        copyPythonDir(users.OpenSubKey(userkey, true));
+                        using (RegistryKey hive = users.OpenSubKey(userkey, true))
+                            copyPythonDir(hive);
 
                         State.LOG("copied for " + userkey);
                     }
@@ -804,7 +806,7 @@ namespace JalleRa
 
                 req.Timeout = 8000;
                 req.Method = "GET";
-                req.GetResponse();
+                req.GetResponse().Close();
             }
             catch (Exception e)
             {
@@ -814,7 +816,8 @@ namespace JalleRa
         }
 
         /// <summary>
-        /// Sets the trust prompting level to Enabled for every zone under HKLM, which needs write
+        /// Sets the trust prompting level under HKLM: Enabled for the local, intranet and trusted
+        /// zones, AuthenticodeRequired for Internet and Disabled for untrusted sites. It needs write
         /// access to HKLM. Failure is logged and the installation continues.
         /// </summary>
         public void elevatePermissions()
@@ -824,9 +827,9 @@ namespace JalleRa
                 RegistryKey elevate = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\MICROSOFT\.NETFramework\Security\TrustManager\PromptingLevel");
                 elevate.SetValue("MyComputer", "Enabled");
                 elevate.SetValue("LocalIntranet", "Enabled");
-                elevate.SetValue("Internet", "Enabled");
+                elevate.SetValue("Internet", "AuthenticodeRequired");
                 elevate.SetValue("TrustedSites", "Enabled");
-                elevate.SetValue("UntrustedSites", "Enabled");
+                elevate.SetValue("UntrustedSites", "Disabled");
                 elevate.Close();
             }
             catch (Exception e)
