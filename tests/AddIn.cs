@@ -49,8 +49,9 @@ namespace Tests
         /// Without the UDF server, its program is taken away first, so that a test can play the
         /// server on its port.
         /// </summary>
-        public AddIn(bool udfServer = true)
+        public AddIn(bool udfServer = true, string excelVersion = "14.0")
         {
+            Excel.Version = excelVersion;
             Install();
             string server = Root + "AlveNo/AlveNoPython/27/iron_udf_server.pyc";
             if (!udfServer && File.Exists(server)) { File.Delete(server + ".away"); File.Move(server, server + ".away"); }

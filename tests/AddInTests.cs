@@ -1,5 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
+using System.Threading;
+using Microsoft.Win32;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -37,6 +40,31 @@ namespace Tests
             }
             Assert.False(Listening(7024));
             Assert.False(Listening(7030));
+        }
+
+        [Fact]
+        public void StartUpWithoutPythonInACommaCultureStillSetsEveryPath()
+        {
+            AddIn.Install();
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Python\PythonCore\2.7");
+            try
+            {
+                AddIn addIn = null;
+                var box = Ui.Answer("OK");
+                Ui.Act(() =>
+                {
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    addIn = new AddIn(excelVersion: "12.0");
+                });
+                Assert.Contains("Failed to start the script", box.Result);
+                addIn.Dispose();
+                Assert.Equal("python.exe", Settings.ISPYTHONEXEC);
+                Assert.Equal(AddIn.Root + @"AlveNo\xlls\AlveNoXll_2007_x86.xll", Settings.ISXLLPATH);
+            }
+            finally
+            {
+                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Python\PythonCore\2.7\InstallPath").SetValue("", AddIn.Python);
+            }
         }
     }
 }

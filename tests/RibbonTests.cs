@@ -88,6 +88,42 @@ namespace Tests
         }
 
         [Fact]
+        public void AScriptThatFailedToStartCanBeStoppedAndStartedAgain()
+        {
+            Import(Write("again.py", "command(2, '', 2, 1, 'started again')\n"));
+            addIn.Ribbon.dropDown1.Pick("again.py");
+            string python = Settings.ISPYTHONEXEC;
+            Settings.ISPYTHONEXEC = folder + "missing/python.exe";
+            try
+            {
+                Assert.Contains("Failed to start the script", ClickAnsweringOk(addIn.Ribbon.buttonRunScript));
+            }
+            finally
+            {
+                Settings.ISPYTHONEXEC = python;
+            }
+            Assert.Contains("not running", ClickAnsweringOk(addIn.Ribbon.buttonStopScript));
+            var box = Ui.Answer("OK", seconds: 5);
+            Ui.Act(() => addIn.Ribbon.buttonRunScript.PerformClick());
+            Assert.Null(box.Result);
+            Worksheet sheet = addIn.Book.Worksheets["Sheet1"];
+            Ui.WaitFor(() => Equals(sheet.Cells[2, 1].Value, "started again"));
+        }
+
+        [Fact]
+        public void ImportsAreListedWhenTheHiddenSheetRefusesTheList()
+        {
+            Import(Write("first.py", ""));
+            Worksheet hidden = addIn.Book.Worksheets["_evrerel_data_"];
+            hidden.Protect();
+            Import(Write("second.py", ""));
+            // Deleted, say by the workbook's own macros.
+            hidden.Delete();
+            Import(Write("third.py", ""));
+            Assert.Equal(new[] { "first.py", "second.py", "third.py" }, addIn.ScriptList());
+        }
+
+        [Fact]
         public void TheScriptListIsSavedInTheHiddenSheetAndReadBackWhenTheWorkbookIsOpened()
         {
             Import(Write("kept.py", ""));

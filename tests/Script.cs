@@ -34,9 +34,16 @@ namespace Tests
         /// <summary>Sends a command with int and string fields; returns the response type and a reader on its payload.</summary>
         public Tuple<RESPONSETYPE, BinaryReader> Send(CMDTYPES cmd, params object[] fields)
         {
+            exec.Send(Packet((int)cmd, fields));
+            return Reply();
+        }
+
+        /// <summary>A request's bytes: its length, the command id and the fields.</summary>
+        public static byte[] Packet(int cmd, params object[] fields)
+        {
             var body = new MemoryStream();
             var w = new BinaryWriter(body);
-            w.Write((int)cmd);
+            w.Write(cmd);
             foreach (object f in fields)
             {
                 if (f is string)
@@ -48,7 +55,22 @@ namespace Tests
                 else w.Write((int)f);
             }
             w.Flush();
-            exec.Send(BitConverter.GetBytes((int)body.Length).Concat(body.ToArray()).ToArray());
+            return BitConverter.GetBytes((int)body.Length).Concat(body.ToArray()).ToArray();
+        }
+
+        /// <summary>Sends bytes as they are, each part in a segment of its own.</summary>
+        public void Raw(params byte[][] parts)
+        {
+            foreach (byte[] part in parts)
+            {
+                exec.Send(part);
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>Reads one response: its type and a reader on its payload.</summary>
+        public Tuple<RESPONSETYPE, BinaryReader> Reply()
+        {
             byte[] payload = Receive(BitConverter.ToInt32(Receive(4), 0));
             var reader = new BinaryReader(new MemoryStream(payload));
             return Tuple.Create((RESPONSETYPE)reader.ReadInt32(), reader);

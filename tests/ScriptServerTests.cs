@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using AlveNo;
 using Xunit;
@@ -37,6 +38,37 @@ namespace Tests
             Assert.Equal("3", script.Text(CMDTYPES.ReadCell, "Sheet1", 2, 2));
             Ui.WaitFor(() => Equals(Sheet("Sheet1").Cells[2, 3].Value, "three"));
             Assert.Equal(3.0, Sheet("Sheet1").Cells[2, 2].Value);
+
+            // A cell read beside a write still queued leaves the written value pending.
+            for (int row = 10; row < 200; row += 20)
+            {
+                script.Ok(CMDTYPES.WriteCell, "Sheet1", row, 1, "v" + row);
+                Assert.Equal("", script.Text(CMDTYPES.ReadCell, "Sheet1", row, 2));
+                Assert.Equal("v" + row, script.Text(CMDTYPES.ReadCell, "Sheet1", row, 1));
+            }
+            for (int row = 10; row < 200; row += 20)
+            {
+                int written = row;
+                Ui.WaitFor(() => Equals(Sheet("Sheet1").Cells[written, 1].Value, "v" + written), 5);
+            }
+
+            // A write Excel refuses is given up, and commands that wait for the queue go on.
+            Sheet("Sheet2").Protect();
+            script.Ok(CMDTYPES.WriteCell, "Sheet2", 1, 1, "refused");
+            Assert.Equal("", script.Text(CMDTYPES.ReadCellFormula, "Sheet2", 1, 1));
+        }
+
+        [Fact]
+        public void RequestsAreReadByTheirLengthWhateverTheSegments()
+        {
+            Sheet("Sheet1").Cells[1, 1].Value = "typed";
+            byte[] read = Script.Packet((int)CMDTYPES.ReadCell, "Sheet1", 1, 1);
+            script.Raw(read.Take(6).ToArray(), read.Skip(6).ToArray());
+            Assert.Equal("typed", Script.String(script.Reply().Item2));
+
+            byte[] unknown = Script.Packet(99, 7, 7);
+            script.Raw(unknown.Concat(read).ToArray());
+            Assert.Equal("typed", Script.String(script.Reply().Item2));
         }
 
         [Fact]
@@ -92,6 +124,12 @@ namespace Tests
             Assert.Equal("General", script.Text(CMDTYPES.GetCellFormat, 2, 2, "Sheet1"));
             Assert.Equal(Script.JsonOk, script.Json("cmd_name", "set_cell_align", "sheet_name", "Sheet1", "y", "2", "x", "2", "align", "center"));
             Assert.Equal("center", script.Json("cmd_name", "get_cell_align", "sheet_name", "Sheet1", "y", "2", "x", "2")["align"]);
+            Assert.Equal("general", script.Json("cmd_name", "get_cell_align", "sheet_name", "Sheet1", "y", "3", "x", "2")["align"]);
+            // Formats the user gave a cell directly, not through its style.
+            Sheet("Sheet1").Cells[4, 4].HorizontalAlignment = XlHAlign.xlHAlignRight;
+            Assert.Equal("right", script.Json("cmd_name", "get_cell_align", "sheet_name", "Sheet1", "y", "4", "x", "4")["align"]);
+            Sheet("Sheet1").Cells[4, 4].NumberFormat = "0.00";
+            Assert.Equal("0.00", script.Text(CMDTYPES.GetCellFormat, 4, 4, "Sheet1"));
             Assert.Equal("failed to set the background color", script.Text(CMDTYPES.SetBackgroundColor, 2, 2, "Sheet1", "red"));
         }
 
@@ -116,6 +154,10 @@ namespace Tests
             Assert.Equal("hello", Sheet("Sheet2").Cells[1, 1].Value);
             Assert.Equal("Sheet1", addIn.Excel.ActiveSheet.Name);
             Assert.Equal("failed to execute the macro", script.Text(CMDTYPES.RunExcelMacro, "NoSuchMacro", "Sheet1"));
+            Assert.Equal("failed to execute the macro", script.Text(CMDTYPES.RunExcelMacro, "NoSuchMacro", "Sheet2"));
+            Assert.Equal("Sheet1", addIn.Excel.ActiveSheet.Name);
+            addIn.Excel.Macros["Broken"] = args => { throw new System.Runtime.InteropServices.COMException("Subscript out of range", unchecked((int)0x800A0009)); };
+            Assert.Equal("failed to execute the macro", script.Text(CMDTYPES.RunExcelMacro, "Broken", "Sheet1"));
         }
 
         [Fact]
@@ -123,6 +165,8 @@ namespace Tests
         {
             Assert.Equal(Script.JsonOk, script.Json("cmd_name", "add_new_sheet", "sheet_name", "Data"));
             Assert.Equal("failed to add new sheet", script.Json("cmd_name", "add_new_sheet", "sheet_name", "Data")["message"]);
+            Assert.Equal("failed to add new sheet", script.Json("cmd_name", "add_new_sheet", "sheet_name", "Q1/Q2")["message"]);
+            Assert.Equal(4, addIn.Book.Worksheets.Count);
             Assert.Equal(Script.JsonOk, script.Json("cmd_name", "rename_sheet", "old_name", "Data", "new_name", "Results"));
             Worksheet results = Sheet("Results");
             for (int i = 1; i <= 6; i++) results.Cells[i, 1].Value = i;
@@ -172,6 +216,9 @@ namespace Tests
             Assert.Equal(Script.JsonOk, script.Json("cmd_name", "update_pivot_tables", "sheet_name", "Sheet1"));
             Assert.Equal(Script.JsonOk, script.Json("cmd_name", "refresh_pivot_tables", "sheet_name", "Sheet1"));
             Assert.Equal(new[] { 1, 1 }, new[] { table.Updates, table.Refreshes });
+            table.SourceDeleted = true;
+            Assert.Equal("failed to update pivot tables", script.Json("cmd_name", "update_pivot_tables", "sheet_name", "Sheet1")["message"]);
+            Assert.Equal("failed to refresh pivot tables", script.Json("cmd_name", "refresh_pivot_tables", "sheet_name", "Sheet1")["message"]);
         }
 
         [Fact]

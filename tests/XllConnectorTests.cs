@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using AlveNo;
@@ -37,7 +38,7 @@ namespace Tests
             addIn.Dispose();
         }
 
-        static Socket Connect()
+        internal static Socket Connect()
         {
             var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             Ui.WaitFor(() => { try { s.Connect("127.0.0.1", 7024); return true; } catch (SocketException) { return false; } });
@@ -54,7 +55,7 @@ namespace Tests
             s.Send(body);
         }
 
-        static Dictionary<string, string> Receive(Socket s)
+        internal static Dictionary<string, string> Receive(Socket s)
         {
             byte[] length = new byte[4];
             Assert.Equal(4, s.Receive(length));
@@ -121,6 +122,27 @@ namespace Tests
             addIn.Ribbon.removeButton.PerformClick();
             Assert.Equal("unload_all", Receive(call)["action"]);
             Assert.Equal(new[] { "{\"action\":\"unload_all\"}" }, ironCalls);
+        }
+    }
+
+    public class XllFileRegistrationTests
+    {
+        [Fact]
+        public void FilesRegisteredBeforeTheServerConnectsAreEachLoaded()
+        {
+            using (var addIn = new AddIn(udfServer: false))
+            {
+                int rebuilds = addIn.Excel.FullRebuilds;
+                addIn.Main.xllConn.registerFile("/tmp/first/functions.py");
+                addIn.Main.xllConn.registerFile("/tmp/second/functions.py");
+                Socket heartbeat = XllConnectorTests.Connect(), call = XllConnectorTests.Connect(), reload = XllConnectorTests.Connect();
+                var paths = new[] { XllConnectorTests.Receive(call)["path"], XllConnectorTests.Receive(call)["path"] };
+                Assert.Equal(new[] { "/tmp/first/functions.py", "/tmp/second/functions.py" }, paths.OrderBy(p => p));
+                Ui.WaitFor(() => addIn.Excel.FullRebuilds >= rebuilds + 2, what: "the recalculations after load_file");
+                heartbeat.Close();
+                call.Close();
+                reload.Close();
+            }
         }
     }
 }

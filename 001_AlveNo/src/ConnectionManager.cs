@@ -42,7 +42,17 @@ namespace AlveNo
         private void newSocketCallback(IAsyncResult ar)
         {
             Socket socket = (Socket)ar.AsyncState;
-            Socket newClientSocket = socket.EndAccept(ar);
+            Socket newClientSocket;
+            try
+            {
+                newClientSocket = socket.EndAccept(ar);
+            }
+            catch (Exception)
+            {
+                // A failed accept still lets the loop accept the next client.
+                clientAcceptedRe.Set();
+                return;
+            }
 
             if (newClientCtrl == null)
             {
@@ -67,8 +77,6 @@ namespace AlveNo
                         thisDB = dbPool.getDB(Globals.EvreRelMain.currentActiveWorkbook);
                     else
                         thisDB = dbPool.getDB(Globals.EvreRelMain.Application.ActiveWorkbook);
-                    
-                    sendConnectionOk(newClientCtrl);
 
                     string currSheetS = "";
                     try
@@ -83,9 +91,13 @@ namespace AlveNo
                     ctrlToServer[newClientCtrl] = scriptServer;
                     //spawn the run() method on a new thread
                     scriptServer.spawnServer();
+                    sendConnectionOk(newClientCtrl);
                 } catch (Exception ex)
                 {
                     sendConnectionFail(newClientCtrl);
+                    execToCtrl.Remove(newClientExec);
+                    newClientCtrl.Close();
+                    newClientExec.Close();
                 }
                 
                 this.newClientCtrl = newClientExec = null;

@@ -148,8 +148,7 @@ namespace AlveNo
         }
 
         /// <summary>
-        /// Reads the horizontal alignment from the Style object of the cell at row y, column x, and
-        /// maps it to a word. Any value the switch does not list leaves "none". Unlike the
+        /// Reads the horizontal alignment of the cell at row y, column x, and maps it to a word. Any value the switch does not list leaves "none". Unlike the
         /// structural edits, this method does not call waitTillQueueEmpty first.
         /// </summary>
         public bool getCellAlignment(string sheetName, int y, int x, out string alignment)
@@ -168,8 +167,7 @@ namespace AlveNo
                         Excel.Worksheet worksheet = getCachedWorksheet(sheetName);
                         // Cells takes the row first, then the column, so y is the row and x is the
                         // column.
-                        Excel.Style style = worksheet.Cells[y, x].Style;
-                        Excel.XlHAlign horizontalAlignment = style.HorizontalAlignment;
+                        Excel.XlHAlign horizontalAlignment = (Excel.XlHAlign)worksheet.Cells[y, x].HorizontalAlignment;
                         switch (horizontalAlignment)
                         {
                             case Excel.XlHAlign.xlHAlignCenter:
@@ -232,19 +230,19 @@ namespace AlveNo
                         Excel.Worksheet worksheet = getCachedWorksheet(sheetName);
                         if (alignment == "center")
                         {
-                            worksheet.Cells[y, x].Style.HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
+                            worksheet.Cells[y, x].HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
                         }
                         else if (alignment == "justify")
                         {
-                            worksheet.Cells[y, x].Style.HorizontalAlignment = Excel.XlHAlign.xlHAlignJustify;
+                            worksheet.Cells[y, x].HorizontalAlignment = Excel.XlHAlign.xlHAlignJustify;
                         }
                         else if (alignment == "left")
                         {
-                            worksheet.Cells[y, x].Style.HorizontalAlignment = Excel.XlHAlign.xlHAlignLeft;
+                            worksheet.Cells[y, x].HorizontalAlignment = Excel.XlHAlign.xlHAlignLeft;
                         }
                         else if (alignment == "right")
                         {
-                            worksheet.Cells[y, x].Style.HorizontalAlignment = Excel.XlHAlign.xlHAlignRight;
+                            worksheet.Cells[y, x].HorizontalAlignment = Excel.XlHAlign.xlHAlignRight;
                         }
 
                         retry = true;
@@ -281,8 +279,8 @@ namespace AlveNo
                     {
                         Excel._Worksheet worksheet = getCachedWorksheet(sheetName);
                         Excel.PivotTables tables = worksheet.PivotTables();
-                        // Set before the loop, so an empty collection counts as success. A non-COM
-                        // exception from any Update turns it back to false.
+                        // Set before the loop, so an empty collection counts as success. Any
+                        // exception from an Update turns it back to false.
                         success = true;
                         foreach (Excel.PivotTable table in tables)
                         {
@@ -293,6 +291,7 @@ namespace AlveNo
                     catch (COMException COMex)
                     {
                         retry = HandleCOMException(COMex);
+                        success = false;
                     }
                     catch (Exception Ex)
                     {
@@ -339,6 +338,7 @@ namespace AlveNo
                     catch (COMException COMex)
                     {
                         retry = HandleCOMException(COMex);
+                        success = false;
                     }
                     catch (Exception Ex)
                     {

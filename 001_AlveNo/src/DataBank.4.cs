@@ -86,10 +86,11 @@ namespace AlveNo
                             }
                             
                             // Each cached value carries nowTimestamp; the target value is returned
-                            // whether or not the block is cached.
-                            if (shouldCache) {
-                                cellCache[new Tuple<string, int, int>(worksheetName, top_left_y+yOffset, 
-                                    top_left_x+xOffset)] = new Tuple<long, string>(nowTimestamp, value);
+                            // whether or not the block is cached. A cell still queued keeps its
+                            // pending value, which the sheet does not hold yet.
+                            var blockKey = new Tuple<string, int, int>(worksheetName, top_left_y+yOffset, top_left_x+xOffset);
+                            if (shouldCache && !inExcelUpdateQueue(blockKey)) {
+                                cellCache[blockKey] = new Tuple<long, string>(nowTimestamp, value);
                             }
 
                             if (top_left_y + yOffset == y && top_left_x + xOffset == x) {
@@ -219,8 +220,9 @@ namespace AlveNo
         private void _writeBlockToExcel(Excel.Worksheet ws, int firstK, int y1, int x1, int y2, int x2, string[,] writeValues)
         {
             bool success = false;
-            // Retries after any COMException whatever HandleCOMException returns; other exceptions
-            // propagate to the caller.
+            // Retries a COMException while HandleCOMException returns false; when it returns true
+            // the block is given up and dequeued like a written one. Other exceptions propagate to
+            // the caller.
             while (!success)
             {
                 try
@@ -270,7 +272,7 @@ namespace AlveNo
                     ws.get_Range(tl_cell, br_cell).Value = dest;
                     success = true;
                 }
-                catch (System.Runtime.InteropServices.COMException e) { HandleCOMException(e); }
+                catch (System.Runtime.InteropServices.COMException e) { success = HandleCOMException(e); }
             }
         }
 

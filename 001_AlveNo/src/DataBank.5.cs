@@ -1,7 +1,8 @@
 /*
- * Looks up a setting by key on the hidden worksheet, retrying the whole read whenever Excel raises
- * a COM exception.
+ * Looks up a setting by key on the hidden worksheet, retrying the whole read while Excel is busy;
+ * any other COM exception gives up with null.
  */
+using System;
 using Microsoft.Office.Interop.Excel;
 
 namespace AlveNo
@@ -30,7 +31,8 @@ namespace AlveNo
                         // Entry i sits in row 2 + i: with count 3, rows 2 to 4 are checked.
                         if (hiddenSheet.Cells[2 + i, 1].Value == key)
                         {
-                            data = hiddenSheet.Cells[2 + i, 2].Value.ToString();
+                            // An empty value cell reads as null, and an empty string is returned.
+                            data = Convert.ToString(hiddenSheet.Cells[2 + i, 2].Value);
                             break;
                         }
                     }
@@ -40,7 +42,7 @@ namespace AlveNo
                 }
                 catch(System.Runtime.InteropServices.COMException comEx)
                 {
-                    HandleCOMException(comEx);
+                    read = HandleCOMException(comEx);
                 }
             }
             return data;

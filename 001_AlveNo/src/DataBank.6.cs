@@ -1,6 +1,6 @@
 /*
- * Stores one pair in two phases, each repeated until it ends without a COMException: the first
- * reads the count and finds the key's row, the second writes it.
+ * Stores one pair in two phases, each repeated while Excel is busy: the first reads the count and
+ * finds the key's row, the second writes it. Any other COMException gives the pair up.
  */
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
@@ -37,7 +37,8 @@ namespace AlveNo
         }
         catch (System.Runtime.InteropServices.COMException ex)
         {
-          HandleCOMException(ex);
+          if (HandleCOMException(ex))
+            return;
         }
       }
       // Reset so the write loop runs; the row found above is reused on every retry.
@@ -58,7 +59,7 @@ namespace AlveNo
         }
         catch (System.Runtime.InteropServices.COMException exx)
         {
-          HandleCOMException(exx);
+          success = HandleCOMException(exx);
         }
       }
     }

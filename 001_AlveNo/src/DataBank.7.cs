@@ -4,7 +4,7 @@
  * a key, shifts every later entry up one row to close the gap, then lowers the count.
  * containsWorksheet and getWorksheetList query the workbook held in localWb. Each Excel call runs
  * in a retry loop that asks HandleCOMException whether the error means Excel is busy; if so it
- * pauses briefly and tries again.
+ * pauses briefly and tries again, and any other error gives the call up.
  */
 using System;
 using System.Linq;
@@ -34,7 +34,8 @@ namespace AlveNo
             {
                 try
                 {
-                    int num_keys = (int)hiddenSheet.get_Range("A1", Missing.Value).Value;
+                    // An empty count cell means no entries.
+                    int num_keys = Convert.ToInt32(hiddenSheet.get_Range("A1", Missing.Value).Value ?? 0);
                     //find the key in the hidden sheet
                     int row;
                     // Linear scan where row is the zero-based entry index, so entry row lives in
@@ -64,7 +65,8 @@ namespace AlveNo
                                 }
                                 catch (COMException cex)
                                 {
-                                    this.HandleCOMException(cex);
+                                    if (this.HandleCOMException(cex))
+                                        return;
                                 }
                             }
                         }
@@ -79,7 +81,8 @@ namespace AlveNo
                             }
                             catch (COMException cex)
                             {
-                                this.HandleCOMException(cex);
+                                if (this.HandleCOMException(cex))
+                                    return;
                             }
                         }
                     }
@@ -87,7 +90,8 @@ namespace AlveNo
                 }
                 catch (COMException cex)
                 {
-                    this.HandleCOMException(cex);
+                    if (this.HandleCOMException(cex))
+                        return;
                 }
             }
         }

@@ -29,7 +29,7 @@ namespace AlveNo
                 try
                 {
                     Excel.Worksheet serverSheet = getCachedWorksheet(cacheTarget.Item1);
-                    result = !DBNull.Value.Equals(serverSheet.Cells[cacheTarget.Item2, cacheTarget.Item3].HasFormula) && serverSheet.Cells[cacheTarget.Item2, cacheTarget.Item3].HasFormula == false;
+                    result = !DBNull.Value.Equals(serverSheet.Cells[cacheTarget.Item2, cacheTarget.Item3].HasFormula) && serverSheet.Cells[cacheTarget.Item2, cacheTarget.Item3].HasFormula == true;
                     finished = true;
                 }
                 catch (COMException e)
@@ -41,7 +41,7 @@ namespace AlveNo
                     finished = true;
                 }
             }
-            return true;
+            return result;
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace AlveNo
             bool result = false, finished = false;
             lock (callsLock)
             {
-                Excel.Worksheet sheet;
+                Excel.Worksheet sheet = null;
                 while (!finished)
                 {
                     try
@@ -76,6 +76,8 @@ namespace AlveNo
                     }
                     catch (COMException e)
                     {
+                        // A sheet added but not named, for a name Excel refuses, is taken away again.
+                        if (sheet != null) sheet.Delete();
                         finished = HandleCOMException(e);
                     }
                     catch (Exception)

@@ -133,10 +133,9 @@ namespace AlveNo
                     try
                     {
                         Excel.Worksheet ws = getCachedWorksheet(worksheetName);
-                        // The format text comes from the Style object attached to the cell, so it
-                        // is that style's NumberFormat.
-                        Excel.Style style = ws.Cells[y, x].Style;
-                        stylename = style.NumberFormat;
+                        // The cell's own NumberFormat, which is its style's unless the cell has one
+                        // of its own.
+                        stylename = ws.Cells[y, x].NumberFormat;
                         success = true;
                         done = true;
                     }
@@ -277,8 +276,8 @@ namespace AlveNo
                         catch (COMException exc)
                         {
                             // This one COM error code ends the attempt with failure; any other COM
-                            // error goes to HandleCOMException and, since done is left false, the
-                            // macro is run again.
+                            // error goes to HandleCOMException, and the macro is run again only
+                            // while Excel is busy.
                             if (exc.ErrorCode == -2146827284)
                             {
                                 done = true;
@@ -286,7 +285,10 @@ namespace AlveNo
 
                             }
                             else
-                                HandleCOMException(exc);
+                            {
+                                done = HandleCOMException(exc);
+                                success = !done;
+                            }
                         }
                         catch (Exception e)
                         {
@@ -298,10 +300,10 @@ namespace AlveNo
                         }
                     }
                 }
-                // Switches back under the same condition as the switch above; success is replaced
-                // by the result of this restore.
+                // Switches back under the same condition as the switch above; a failed restore
+                // fails the call too.
                 if ((activeWorksheet != worksheetName) && (worksheetName != ""))
-                    success = setActiveWorksheet(activeWorksheet);
+                    success &= setActiveWorksheet(activeWorksheet);
             }
             return success;
         }
@@ -394,8 +396,11 @@ namespace AlveNo
                     // _readCachedCell call fetch the new result from Excel instead of the old
                     // value.
                     var key = new Tuple<string, int, int>(worksheetName, y, x);
-                    if (cellCache.ContainsKey(key))
-                        cellCache.Remove(key);
+                    lock (cacheLock)
+                    {
+                        if (cellCache.ContainsKey(key))
+                            cellCache.Remove(key);
+                    }
 
                     success = true;
                     done = true;

@@ -44,6 +44,7 @@ namespace AlveNo
             ConnectionManager connectionManager = new ConnectionManager(serverPort, scriptServerSocket, dbPool);
             new Thread(connectionManager.beginAcceptScripts) { IsBackground = true }.Start();
 
+            Stats.ribbonThread = new WindowsFormsSynchronizationContext();
             new Thread(Stats.SendUpdates) { IsBackground = true }.Start();
 
             Application.WorkbookActivate += new Excel.AppEvents_WorkbookActivateEventHandler(Application_WorkbookActivate);

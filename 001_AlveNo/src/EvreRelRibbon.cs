@@ -128,9 +128,9 @@ namespace AlveNo
                     return;
                 }
                 // Marks the dialog as used, so later imports start from prevPath, which here holds
-                // the script's label.
+                // the script's folder.
                 firstScriptRun = false;
-                prevPath = scriptName;
+                prevPath = System.IO.Path.GetDirectoryName(scriptPath);
 
                 // A false result means the start failed or the same script is already running.
                 bool success = ScriptManager.StartScript(scriptPath);
@@ -239,7 +239,7 @@ namespace AlveNo
                     if (openFileDialog1.CheckPathExists)
                     {
                         firstScriptRun = false;
-                        prevPath = scriptPath;
+                        prevPath = System.IO.Path.GetDirectoryName(scriptPath);
                         // The save follows the add so that the stored list includes the new
                         // script. The drop-down is then rebuilt from ScriptManager rather than
                         // edited in place.

@@ -273,15 +273,16 @@ namespace AlveNo
             ret.type = (CMDTYPES)cmdIndex;
             if (cmdIndex >= 0 && cmdIndex < cmdParsers.Length)
             {
-                // cmdLen is the packet length minus the four id bytes. The returned index is
-                // wherever the chosen parser stopped reading.
+                // cmdLen is the packet length minus the four id bytes.
                 ret1 = cmdParsers[cmdIndex].Invoke(buffer, ret1, pLen - 4, ret);
             }
             else
             {
                 ret.type = CMDTYPES.Unrecognized;
             }
-            return ret1;
+            // The next packet starts where this one's length says it ends, whatever the parser
+            // read of it; a parser that read past a too-short packet keeps its own index.
+            return Math.Max(ret1, startIndex + 4 + pLen);
 
 
         }

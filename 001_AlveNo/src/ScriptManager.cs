@@ -85,8 +85,8 @@ namespace AlveNo
         }
 
         /// <summary>
-        /// Adding a path already in the list changes nothing, but it still marks the workbook
-        /// modified.
+        /// Adding a path already in the list changes nothing and returns false, but it still marks
+        /// the workbook modified; a new script returns true.
         /// </summary>
         public static bool AddScript(Microsoft.Office.Interop.Excel.Workbook curWb, String path)
         {
@@ -128,6 +128,7 @@ namespace AlveNo
                     newDat[newDat.Length - 1].name = name;
                     newDat[newDat.Length - 1].path = path;
                     scriptData[curWb] = newDat;
+                    retb = true;
 
                     // Only an entry whose final name is exactly functions.py is registered, so a
                     // suffixed "functions.py (1)" is not.
@@ -244,7 +245,8 @@ namespace AlveNo
 
         /// <summary>
         /// Returns false without starting anything when a process for this path is still running.
-        /// Otherwise the dictionary entry is replaced by a new Process before Start is tried.
+        /// Otherwise the dictionary entry is replaced by a new Process before Start is tried, and
+        /// removed again when Start fails.
         /// </summary>
         public static bool StartScript(String pathname)
         {
@@ -270,6 +272,7 @@ namespace AlveNo
             catch (Exception ex)
             {
                 success = false;
+                runningScripts.Remove(pathname);
             }
             return success;
         }

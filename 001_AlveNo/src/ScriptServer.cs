@@ -69,6 +69,8 @@ namespace AlveNo
 
         private CmdProcessor[] cmdProcessors;
         private byte[] execWriteBuffer = new byte[WRITEBUFFERSIZE];
+        // Commands from the control and exec connections share execWriteBuffer, one at a time.
+        private readonly Object execWriteLock = new Object();
         private const int READBUFFERSIZE = 65536;
         private const int WRITEBUFFERSIZE = 65536;
 
@@ -131,7 +133,8 @@ namespace AlveNo
                 }
 
                 //dispatch to correct processor
-                cmdProcessors[(int)cmd.type](cmd);
+                lock (execWriteLock)
+                    cmdProcessors[(int)cmd.type](cmd);
                 
             }
 
@@ -149,7 +152,8 @@ namespace AlveNo
             {
                 try
                 {
-                    s.s.BeginReceive(s.readBuffer, 0, READBUFFERSIZE, SocketFlags.None, new AsyncCallback(socketReadCallback), s);
+                    // Receives after the partial command kept at the front of the buffer.
+                    s.s.BeginReceive(s.readBuffer, s.bytesReceived, READBUFFERSIZE - s.bytesReceived, SocketFlags.None, new AsyncCallback(socketReadCallback), s);
                 }
                 catch (Exception e)
                 {

@@ -110,10 +110,10 @@ namespace AlveNo
             ISSCRIPTS = ISSCRIPTS + PYTHONVERSION + "\\";
 
             // TryParse overwrites the default. "14.0" parses to 14 and selects a 2010 XLL, while
-            // "12.0" parses to 12 and selects the 2007 one. If parsing fails, success is false and
-            // only bitness decides.
+            // "12.0" parses to 12 and selects the 2007 one, in any culture. If parsing fails,
+            // success is false and only bitness decides.
             float excelVersion = 14;
-            bool success = float.TryParse(Globals.EvreRelMain.Application.Version, out excelVersion);
+            bool success = float.TryParse(Globals.EvreRelMain.Application.Version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out excelVersion);
 
             // IntPtr.Size reflects the bitness of the Excel process hosting the add-in, not of
             // Windows itself.
@@ -161,10 +161,20 @@ namespace AlveNo
             proc.StartInfo.RedirectStandardError = true;
             proc.StartInfo.UseShellExecute = false;
             proc.StartInfo.CreateNoWindow = true;
-            proc.Start();
+            // Without an interpreter (no Python 2.7 registered and no custom folder) the default
+            // version stays.
+            try
+            {
+                proc.Start();
+            }
+            catch (Exception)
+            {
+                return;
+            }
             // Reads only the first line of standard error, where Python 2 prints its version
             // banner. If nothing arrives there, output is null and the default version stays.
             string output = proc.StandardError.ReadLine();
+            proc.Close();
             if (output == null)
                 return;
             int len = output.Length;
@@ -191,6 +201,7 @@ namespace AlveNo
             RegistryKey userRoot = Registry.CurrentUser.OpenSubKey("Software\\AlveNo");
             userAlveNoPath = (String)userRoot.GetValue("AlveNoPath");
             ISUSERID = (String)userRoot.GetValue("id");
+            userRoot.Close();
 
             return userAlveNoPath;
         }
@@ -242,6 +253,8 @@ namespace AlveNo
                         }
                     }
                 }
+                if (root != null)
+                    root.Close();
 
             }
             catch (Exception e)

@@ -57,6 +57,11 @@ namespace AlveNo
         public static System.Drawing.Bitmap buttonOk = null;
         public static System.Drawing.Bitmap buttonExcl = null;
         public static System.Drawing.Bitmap buttonArrow = null;
+        /// <summary>
+        /// The ribbon's thread, set at start-up: the button is changed there, not on the ping
+        /// thread.
+        /// </summary>
+        public static SynchronizationContext ribbonThread;
 
         // Variables to be obtained from registry
         static string userid = "";
@@ -75,7 +80,7 @@ namespace AlveNo
         public static int hitsLive = 0;
         /// <summary>
         /// Set to 1 when a registry read or write throws; while it is 1, SendUpdates calls
-        /// ReadStats again at the start of every cycle.
+        /// ReadStats again at the start of every cycle, and a full read sets it back to 0.
         /// </summary>
         private static int errors = 0;
         /// <summary>
@@ -200,7 +205,7 @@ namespace AlveNo
                 // untouched when nothing changed.
                 if (oldStatus != STATUS)
                 {
-                    changeButton(STATUS);
+                    ribbonThread.Post(status => changeButton((PINGSTATUS)status), STATUS);
                 }
 
                 // After a successful ping the next one follows 5 seconds later.
@@ -221,10 +226,11 @@ namespace AlveNo
             GetVersionNumber();
 
             // First read stats from the registry
+            RegistryKey subkey = null;
             try
             {
                 RegistryKey key = Registry.CurrentUser;
-                RegistryKey subkey = key.OpenSubKey("SOFTWARE\\AlveNo\\", false);
+                subkey = key.OpenSubKey("SOFTWARE\\AlveNo\\", false);
                 if (subkey == null)
                 {
                     throw new Exception();
@@ -243,10 +249,13 @@ namespace AlveNo
                 hitsDocs = (int)subkey.GetValue("shd", 0);
                 hitsLive = (int)subkey.GetValue("shl", 0);
                 subkey.Close();
+                // Read in full, so later cycles keep counting from these values.
+                errors = 0;
             }
             catch (Exception e)
             {
                 errors = 1;
+                if (subkey != null) subkey.Close();
             }
         }
 
@@ -401,8 +410,8 @@ namespace AlveNo
 
 
         /// <summary>
-        /// Sets the settings button image for the given status; OK clears ScreenTip while the other
-        /// two set SuperTip. It is called from SendUpdates on its background thread.
+        /// Sets the settings button image for the given status; OK clears ScreenTip and SuperTip
+        /// while the other two set SuperTip. SendUpdates posts it to the ribbon's thread.
         /// </summary>
         public static void changeButton(PINGSTATUS s)
         {
@@ -410,6 +419,7 @@ namespace AlveNo
             {
                 Globals.Ribbons.Ribbon1.buttonSettings.Image = buttonOk;
                 Globals.Ribbons.Ribbon1.buttonSettings.ScreenTip = "";
+                Globals.Ribbons.Ribbon1.buttonSettings.SuperTip = "";
             }
             else if (s == PINGSTATUS.CONNECTION_PROBLEM)
             {

@@ -48,11 +48,6 @@ namespace AlveNo
         Socket udfSock = null;
         Socket udfReloadSock = null;
         Socket udfHeartbeat = null;
-        /// <summary>
-        /// Path handed from registerFile to registerFileThread, which reads it only after udfSock
-        /// has connected.
-        /// </summary>
-        String _tmpFilename;
 
         /// <summary>
         /// Static, so one Python server process is tracked for all instances; StartUDFServer
@@ -109,6 +104,10 @@ namespace AlveNo
 
             if (udfReloadSock != null) {
                 udfReloadSock.Close();
+            }
+
+            if (udfHeartbeat != null) {
+                udfHeartbeat.Close();
             }
 
             isDebug("done with ~");
@@ -221,9 +220,12 @@ namespace AlveNo
                 xllGlobalSocket.Listen(5);
 
 
-                // Each accepted connection replaces xllSocket; nothing is read from it here.
+                // Each accepted connection replaces xllSocket, closing the one before; nothing is
+                // read from it here.
                 while (true) {
-                    this.xllSocket = xllGlobalSocket.Accept();
+                    Socket accepted = xllGlobalSocket.Accept();
+                    if (this.xllSocket != null) this.xllSocket.Close();
+                    this.xllSocket = accepted;
                 }
 
             } catch (Exception e) {
@@ -360,8 +362,10 @@ namespace AlveNo
 
             Byte[] msgBytes = marshallJson(msg);
 
-            // A short send count is treated as an error by throwing.
-            int sent = sock.Send(msgBytes);
+            // A short send count is treated as an error by throwing. One frame goes out at a time,
+            // since a file registration and a call reply can share a socket.
+            int sent;
+            lock (sock) sent = sock.Send(msgBytes);
             if (sent != msgBytes.Length) { throw new System.Exception(); }
             isDebug("sent " + sent.ToString());
         }
@@ -389,16 +393,15 @@ namespace AlveNo
         }
 
         /// <summary>
-        /// Returns at once; the work happens on a new thread that waits for the Python connection.
+        /// Returns at once; the work happens on a new thread that waits for the Python connection
+        /// and is handed its own path.
         /// </summary>
         public void registerFile(String pathname) {
-            _tmpFilename = pathname;
-
-            Thread t1 = new Thread(new ThreadStart(registerFileThread));
-            t1.Start();
+            Thread t1 = new Thread(new ParameterizedThreadStart(registerFileThread));
+            t1.Start(pathname);
         }
 
-        public void registerFileThread() {
+        public void registerFileThread(Object pathname) {
 
             // Polls every 100 ms with no timeout until the Python server's call connection is
             // accepted.
@@ -407,7 +410,7 @@ namespace AlveNo
             // send a register file command to python
             var r = new Dictionary<String, String>();
             r.Add("action", "load_file");
-            r.Add("path", _tmpFilename);
+            r.Add("path", (String)pathname);
             // Only sends; no reply is read on this thread.
             sendMsg(udfSock, r);
 
@@ -482,9 +485,9 @@ namespace AlveNo
 
             String xllName = "AlveNoXll_2010_x86.xll";
             float excelver = 14;
-            // Version is parsed as a float: "12.0" gives 12, which is below 14 and picks the
-            // _2007_ name. When parsing fails, the _2010_ name stays.
-            bool isDouble = float.TryParse(Globals.EvreRelMain.Application.Version, out excelver);
+            // Version is parsed as a float in any culture: "12.0" gives 12, which is below 14 and
+            // picks the _2007_ name. When parsing fails, the _2010_ name stays.
+            bool isDouble = float.TryParse(Globals.EvreRelMain.Application.Version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out excelver);
             if (isDouble && excelver < 14) {
                 xllName = "AlveNoXll_2007_x86.xll";
             }

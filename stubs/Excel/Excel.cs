@@ -3,7 +3,8 @@
  * Workbook, Worksheet and Range with only the members the add-in calls. VARIANT members are
  * dynamic, as the embedded interop types give them. Numbers are stored as double, empty cells are
  * null, a block's Value is a 1-based object[,], colours are BGR numbers. There is no calculation
- * engine: a formula is kept as its text. Unknown sheets, names and macros throw COMException.
+ * engine: a formula is kept as its text. Unknown sheets, names and macros throw COMException, and
+ * so do a sheet name Excel refuses, writing to a protected sheet and any use of a deleted one.
  */
 using System;
 using System.Collections;
@@ -121,6 +122,8 @@ namespace Microsoft.Office.Interop.Excel
         public readonly Sheets Worksheets;
         internal readonly Dictionary<string, Range> Names = new Dictionary<string, Range>(StringComparer.OrdinalIgnoreCase);
         internal Worksheet active;
+        /// <summary>The Normal style, which every cell has.</summary>
+        internal readonly Style Normal = new Style();
 
         public Workbook(Application app, string name)
         {
@@ -191,8 +194,10 @@ namespace Microsoft.Office.Interop.Excel
     public class PivotTable
     {
         public int Updates, Refreshes;
-        public void Update() { Updates++; }
-        public bool RefreshTable() { Refreshes++; return true; }
+        /// <summary>The table's source data is gone: Update and RefreshTable fail, as in Excel.</summary>
+        public bool SourceDeleted;
+        public void Update() { if (SourceDeleted) throw Errors.Fail("Reference isn't valid."); Updates++; }
+        public bool RefreshTable() { if (SourceDeleted) throw Errors.Fail("Reference isn't valid."); Refreshes++; return true; }
     }
 
     public class PivotTables : IEnumerable
@@ -207,7 +212,8 @@ namespace Microsoft.Office.Interop.Excel
         public string Formula;
         public readonly Font Font = new Font();
         public readonly Interior Interior = new Interior();
-        public readonly Style Style = new Style();
+        /// <summary>The cell's own formats; null where the cell has its style's.</summary>
+        public object NumberFormat, HorizontalAlignment;
         public double Width = 8.43;
     }
 
@@ -238,8 +244,25 @@ namespace Microsoft.Office.Interop.Excel
     {
         public const int MaxRows = 1048576, MaxColumns = 16384;
         public readonly Workbook Parent;
-        public string Name { get; set; }
+        string name;
+        bool deleted;
+        public bool ProtectContents { get; private set; }
         XlSheetVisibility visible = XlSheetVisibility.xlSheetVisible;
+
+        /// <summary>Excel refuses an empty name, one over 31 characters, one with : \ / ? * [ ] and another sheet's.</summary>
+        public string Name
+        {
+            get { return name; }
+            set
+            {
+                if (string.IsNullOrEmpty(value) || value.Length > 31 || value.IndexOfAny(@":\/?*[]".ToCharArray()) >= 0
+                    || Parent.Worksheets.list.Any(s => s != this && string.Equals(s.name, value, StringComparison.OrdinalIgnoreCase)))
+                    throw Errors.Fail("You typed an invalid name for a sheet.");
+                name = value;
+            }
+        }
+
+        public void Protect() { ProtectContents = true; }
         internal Worksheet(Workbook wb) { Parent = wb; }
 
         /// <summary>Hiding the active sheet activates the first visible one, as Excel does.</summary>
@@ -268,7 +291,7 @@ namespace Microsoft.Office.Interop.Excel
             return c;
         }
 
-        public Range Cells { get { return new Range(this, 1, 1, MaxRows, MaxColumns); } }
+        public Range Cells { get { if (deleted) throw Errors.Fail("Object required"); return new Range(this, 1, 1, MaxRows, MaxColumns); } }
         public RowsOrColumns Rows { get { return new RowsOrColumns(this, true); } }
         public RowsOrColumns Columns { get { return new RowsOrColumns(this, false); } }
         public RangeByAddress Range { get { return new RangeByAddress(this); } }
@@ -276,6 +299,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public Range get_Range(object Cell1, object Cell2 = null)
         {
+            if (deleted) throw Errors.Fail("Object required");
             Range first = Cell1 is Range ? (Range)Cell1 : Parse(Cell1.ToString());
             if (Cell2 == null || Cell2 is System.Reflection.Missing)
                 return first;
@@ -321,6 +345,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Delete()
         {
+            deleted = true;
             Parent.Worksheets.list.Remove(this);
             if (Parent.active == this) Parent.active = FirstVisible();
         }
@@ -444,6 +469,7 @@ namespace Microsoft.Office.Interop.Excel
 
         void SetOne(int r, int c, object value)
         {
+            if (Worksheet.ProtectContents) throw Errors.Fail("The cell is on a protected sheet.");
             Cell cell = Worksheet.GetCell(r, c, true);
             string text = value as string;
             if (text != null && text.StartsWith("="))
@@ -518,7 +544,20 @@ namespace Microsoft.Office.Interop.Excel
         Cell First { get { return Worksheet.GetCell(Row, Column, true); } }
         public Font Font { get { return First.Font; } }
         public Interior Interior { get { return First.Interior; } }
-        public Style Style { get { return First.Style; } }
+        public Style Style { get { return Worksheet.Parent.Normal; } }
+
+        public dynamic NumberFormat
+        {
+            get { Cell c = Worksheet.GetCell(Row, Column, false); return c != null && c.NumberFormat != null ? c.NumberFormat : Style.NumberFormat; }
+            set { foreach (var p in Addresses().ToList()) Worksheet.GetCell(p[0], p[1], true).NumberFormat = value; }
+        }
+
+        /// <summary>An XlHAlign number, as Excel's VARIANT holds it.</summary>
+        public dynamic HorizontalAlignment
+        {
+            get { Cell c = Worksheet.GetCell(Row, Column, false); return Convert.ToInt32(c != null && c.HorizontalAlignment != null ? c.HorizontalAlignment : Style.HorizontalAlignment); }
+            set { foreach (var p in Addresses().ToList()) Worksheet.GetCell(p[0], p[1], true).HorizontalAlignment = Convert.ToInt32(value); }
+        }
 
         /// <summary>A defined name for this range, as the Name box or Names.Add makes it.</summary>
         public dynamic Name
