@@ -52,7 +52,7 @@ static class Program
             }
             ui.Invoke((MethodInvoker)delegate { Run("quit"); });
         }) { IsBackground = true }.Start();
-        // The update check changes the settings button from its own thread; show it when it does.
+        // The update check changes the settings button some time after start-up; show it when it does.
         var timer = new System.Windows.Forms.Timer { Interval = 500 };
         timer.Tick += (s, e) => ShowRibbon(true);
         timer.Start();
