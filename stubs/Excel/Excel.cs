@@ -246,7 +246,7 @@ namespace Microsoft.Office.Interop.Excel
         public readonly Workbook Parent;
         string name;
         bool deleted;
-        public bool ProtectContents { get; private set; }
+        internal bool protectedContents;
         XlSheetVisibility visible = XlSheetVisibility.xlSheetVisible;
 
         /// <summary>Excel refuses an empty name, one over 31 characters, one with : \ / ? * [ ] and another sheet's.</summary>
@@ -262,7 +262,7 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public void Protect() { ProtectContents = true; }
+        public void Protect() { protectedContents = true; }
         internal Worksheet(Workbook wb) { Parent = wb; }
 
         /// <summary>Hiding the active sheet activates the first visible one, as Excel does.</summary>
@@ -469,7 +469,7 @@ namespace Microsoft.Office.Interop.Excel
 
         void SetOne(int r, int c, object value)
         {
-            if (Worksheet.ProtectContents) throw Errors.Fail("The cell is on a protected sheet.");
+            if (Worksheet.protectedContents) throw Errors.Fail("The cell is on a protected sheet.");
             Cell cell = Worksheet.GetCell(r, c, true);
             string text = value as string;
             if (text != null && text.StartsWith("="))
