@@ -1,6 +1,0 @@
-namespace AlveNo
-{
-    partial class DataBank
-    {
-    }
-}
