@@ -52,8 +52,8 @@ namespace AlveNo
                     // falls inside the block.
                     int top_left_y = y - 5; if (top_left_y < 1) { top_left_y = 1; }
                     int top_left_x = x - 5; if (top_left_x < 1) { top_left_x = 1; }
-                    int bottom_right_y = top_left_y + 9;
-                    int bottom_right_x = top_left_x + 9;
+                    int bottom_right_y = top_left_y + CACHE_BLOCK_ROWS - 1;
+                    int bottom_right_x = top_left_x + CACHE_BLOCK_COLS - 1;
 
                     Excel.Range top_left_cell = worksheet.Cells[top_left_y, top_left_x];
                     Excel.Range bottom_right_cell = worksheet.Cells[bottom_right_y, bottom_right_x];
@@ -74,9 +74,9 @@ namespace AlveNo
 
                     string value;
 
-                    for (int yOffset = 0; yOffset < 10; yOffset++)
+                    for (int yOffset = 0; yOffset < CACHE_BLOCK_ROWS; yOffset++)
                     {
-                        for (int xOffset = 0; xOffset < 10; xOffset++)
+                        for (int xOffset = 0; xOffset < CACHE_BLOCK_COLS; xOffset++)
                         {
                             // Empty cells come back as null and are stored as empty strings.
                             if (contents[yOffset+1, xOffset+1] == null) {

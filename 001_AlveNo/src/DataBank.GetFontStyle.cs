@@ -35,13 +35,13 @@ namespace AlveNo
                         Font cell = worksheet.Cells[y, x].Font;
                         // DBNull means the style is mixed across the cell, and it sets the bit
                         // like true.
-                        if (DBNull.Value.Equals(cell.Bold) || cell.Bold) { styleFlag |= 1; }
-                        if (DBNull.Value.Equals(cell.Italic) || cell.Italic) { styleFlag |= 2; }
+                        if (DBNull.Value.Equals(cell.Bold) || cell.Bold) { styleFlag |= (int)FONTSTYLES.Bold; }
+                        if (DBNull.Value.Equals(cell.Italic) || cell.Italic) { styleFlag |= (int)FONTSTYLES.Italic; }
                         // Any underline kind other than none sets bit 4.
-                        if (DBNull.Value.Equals(cell.Underline) || cell.Underline != (int)XlUnderlineStyle.xlUnderlineStyleNone) { styleFlag |= 4; }
-                        if (DBNull.Value.Equals(cell.Strikethrough) || cell.Strikethrough) { styleFlag |= 8; }
-                        if (DBNull.Value.Equals(cell.Subscript) || cell.Subscript) { styleFlag |= 16; }
-                        if (DBNull.Value.Equals(cell.Superscript) || cell.Superscript) { styleFlag |= 32; }
+                        if (DBNull.Value.Equals(cell.Underline) || cell.Underline != (int)XlUnderlineStyle.xlUnderlineStyleNone) { styleFlag |= (int)FONTSTYLES.Underline; }
+                        if (DBNull.Value.Equals(cell.Strikethrough) || cell.Strikethrough) { styleFlag |= (int)FONTSTYLES.Strikethrough; }
+                        if (DBNull.Value.Equals(cell.Subscript) || cell.Subscript) { styleFlag |= (int)FONTSTYLES.Subscript; }
+                        if (DBNull.Value.Equals(cell.Superscript) || cell.Superscript) { styleFlag |= (int)FONTSTYLES.Superscript; }
                         res = true;
                         retryExpired = true;
                     }

@@ -228,9 +228,9 @@ namespace AlveNo
 
         public bool isExcelDelay(COMException cex)
         {
-            // Compares the raw signed error code and returns true only for these two values;
-            // unlike HandleCOMException it does not pause.
-            if (cex.ErrorCode == -2147417846 || cex.ErrorCode == -2146777998)
+            // Returns true only for the two codes HandleCOMException retries; unlike it, this does
+            // not pause.
+            if ((uint)cex.ErrorCode == RPC_E_SERVERCALL_RETRYLATER || (uint)cex.ErrorCode == VBA_E_IGNORE)
             {
                 return true;
             }

@@ -67,27 +67,27 @@ namespace AlveNo
                         Excel.Font font = ws.Cells[y, x].Font;
 
                         // bold
-                        if ((styleFlag & 1) > 0)
+                        if ((styleFlag & (int)FONTSTYLES.Bold) > 0)
                             font.Bold = value;
 
                         // italic
-                        if ((styleFlag & 2) > 0)
+                        if ((styleFlag & (int)FONTSTYLES.Italic) > 0)
                             font.Italic = value;
 
                         // underline
-                        if ((styleFlag & 4) > 0)
+                        if ((styleFlag & (int)FONTSTYLES.Underline) > 0)
                             font.Underline = value;
 
                         // strikethrough
-                        if ((styleFlag & 8) > 0)
+                        if ((styleFlag & (int)FONTSTYLES.Strikethrough) > 0)
                             font.Strikethrough = value;
 
                         // subscript
-                        if ((styleFlag & 16) > 0)
+                        if ((styleFlag & (int)FONTSTYLES.Subscript) > 0)
                             font.Subscript = value;
 
                         // superscript
-                        if ((styleFlag & 32) > 0)
+                        if ((styleFlag & (int)FONTSTYLES.Superscript) > 0)
                             font.Superscript = value;
 
                         success = true;
@@ -278,7 +278,7 @@ namespace AlveNo
                             // This one COM error code ends the attempt with failure; any other COM
                             // error goes to HandleCOMException, and the macro is run again only
                             // while Excel is busy.
-                            if (exc.ErrorCode == -2146827284)
+                            if ((uint)exc.ErrorCode == EXCEL_NO_SUCH_MACRO)
                             {
                                 done = true;
                                 success = false;
