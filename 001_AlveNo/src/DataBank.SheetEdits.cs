@@ -28,8 +28,8 @@ namespace AlveNo
             {
                 try
                 {
-                    Excel.Worksheet serverSheet = getCachedWorksheet(cacheTarget.Item1);
-                    result = !DBNull.Value.Equals(serverSheet.Cells[cacheTarget.Item2, cacheTarget.Item3].HasFormula) && serverSheet.Cells[cacheTarget.Item2, cacheTarget.Item3].HasFormula == true;
+                    Excel.Worksheet worksheet = getCachedWorksheet(cacheTarget.Item1);
+                    result = !DBNull.Value.Equals(worksheet.Cells[cacheTarget.Item2, cacheTarget.Item3].HasFormula) && worksheet.Cells[cacheTarget.Item2, cacheTarget.Item3].HasFormula == true;
                     finished = true;
                 }
                 catch (COMException e)

@@ -42,8 +42,8 @@ namespace AlveNo
         /// </summary>
         private bool firstScriptRun = true;
         /// <summary>
-        /// Holds the full file path after an import but the drop-down label after a run. Either
-        /// value becomes the import dialog's InitialDirectory.
+        /// The folder of the script last imported or run; it becomes the import dialog's
+        /// InitialDirectory.
         /// </summary>
         private String prevPath = "";
 
@@ -190,8 +190,8 @@ namespace AlveNo
             // ISEDITORPATH already ends in a quote and a space. Passing -e with the quoted
             // instructions file makes IDLE open that file in an editor window, and running it
             // under pythonw.exe avoids a console window.
-            string sArgName = Settings.ISEDITORPATH + " -e \"" + Settings.ISEXAMPLES + "_instructions.py\"";
-            var procStartInfo = new System.Diagnostics.ProcessStartInfo(shellExec1, sArgName);
+            string arguments = Settings.ISEDITORPATH + " -e \"" + Settings.ISEXAMPLES + "_instructions.py\"";
+            var procStartInfo = new System.Diagnostics.ProcessStartInfo(shellExec1, arguments);
             var proc = new System.Diagnostics.Process();
             proc.StartInfo = procStartInfo;
             procStartInfo.UseShellExecute = false;

@@ -17,7 +17,7 @@ namespace AlveNo
 {
     /// <summary>
     /// Filled by one parser per packet, and which fields are meaningful depends on type. Cell and
-    /// formatting commands use x, y and worksheetName; SetCellFontStyle adds two numbers; JSON
+    /// formatting commands use x, y and worksheetName; SetFontStyle adds two numbers; JSON
     /// fills payload and content.
     /// </summary>
     class CMD
@@ -34,22 +34,22 @@ namespace AlveNo
     class PARSER
     {
         /// <summary>
-        /// Holds one entry per CMDTYPES value, 24 in all, in the same order. ReadTable and
-        /// WriteTable reuse the cell parsers. Commands without fields map to parsers that consume
-        /// nothing.
+        /// Holds one entry per CMDTYPES value, 24 in all, in the same order. ReadCellFormula and
+        /// WriteCellFormula reuse the cell parsers. Commands without fields map to parsers that
+        /// consume nothing.
         /// </summary>
         private static Func<byte[], int, int, CMD, int>[] cmdParsers = new Func<byte[], int, int, CMD, int>[] { ParseUnrecognized,
-                                                                                                                ParseReadCell,          ParseWriteCell,       //ReadTable,WriteTable
-                                                                                                                ParseReadCell, ParseWriteCell,          
-                                                                                                                ParseReadNamedRange, ParseWriteNamedRange,        //ReadRange, WriteRange
-                                                                                                                ParseChangeDefaultSheetname,                      //ChangeDefaultSheetName
+                                                                                                                ParseReadCell, ParseWriteCell,                    //ReadCell, WriteCell
+                                                                                                                ParseReadCell, ParseWriteCell,                    //ReadCellFormula, WriteCellFormula
+                                                                                                                ParseReadNamedRange, ParseWriteNamedRange,        //ReadNamedRange, WriteNamedRange
+                                                                                                                ParseChangeDefaultSheetname,                      //ChangeDefaultSheetname
                                                                                                                 ParseGetWorksheetList,                            //GetWorksheetList
-                                                                                                                ParseGetBackgroundColor, ParseSetBackgroundColor, //GetCellBackgroundColor, SetCellBackgroundColor
-                                                                                                                ParseGetFontColor,       ParseSetFontColor,       //GetCellFontColor, SetCellFontColor
-                                                                                                                ParseGetFontSize,        ParseSetFontSize,        //GetCellFontSize, SetCellFontSize
-                                                                                                                ParseGetFontStyle,      ParseSetFontStyle,        //GetCellFontStyle, SetCellFontStyle
-                                                                                                                ParseGetCellFormat,                               //GetCellFormat,
-                                                                                                                ParseRunExcelMacro,                               //RunExcelFunction
+                                                                                                                ParseGetBackgroundColor, ParseSetBackgroundColor, //GetBackgroundColor, SetBackgroundColor
+                                                                                                                ParseGetFontColor,       ParseSetFontColor,       //GetFontColor, SetFontColor
+                                                                                                                ParseGetFontSize,        ParseSetFontSize,        //GetFontSize, SetFontSize
+                                                                                                                ParseGetFontStyle,      ParseSetFontStyle,        //GetFontStyle, SetFontStyle
+                                                                                                                ParseGetCellFormat,                               //GetCellFormat
+                                                                                                                ParseRunExcelMacro,                               //RunExcelMacro
                                                                                                                 ParseGetActiveCell, ParseSetActiveCell,           //GetActiveCell, SetActiveCell
                                                                                                                 ParseGetActiveWorksheet, ParseSetActiveWorksheet, //GetActiveWorksheet, SetActiveWorksheet
                                                                                                                 ParseJSONCmd
@@ -261,20 +261,20 @@ namespace AlveNo
             if (startIndex + 3 >= bufferLen)
                 return -1;
 
-            int ret1 = startIndex;
-            int pLen = 0;
-            ret1 = parseInt32(buffer, startIndex, out pLen);
+            int index = startIndex;
+            int packetLen = 0;
+            index = parseInt32(buffer, startIndex, out packetLen);
 
             int cmdIndex = 0;
 
-            ret1 = parseInt32(buffer, ret1, out cmdIndex);
+            index = parseInt32(buffer, index, out cmdIndex);
             // The type is assigned before the range check, so an out-of-range id ends as
             // Unrecognized. This includes a negative id produced by a set high bit.
             ret.type = (CMDTYPES)cmdIndex;
             if (cmdIndex >= 0 && cmdIndex < cmdParsers.Length)
             {
                 // cmdLen is the packet length minus the four id bytes.
-                ret1 = cmdParsers[cmdIndex].Invoke(buffer, ret1, pLen - 4, ret);
+                index = cmdParsers[cmdIndex].Invoke(buffer, index, packetLen - 4, ret);
             }
             else
             {
@@ -282,7 +282,7 @@ namespace AlveNo
             }
             // The next packet starts where this one's length says it ends, whatever the parser
             // read of it; a parser that read past a too-short packet keeps its own index.
-            return Math.Max(ret1, startIndex + 4 + pLen);
+            return Math.Max(index, startIndex + 4 + packetLen);
 
 
         }

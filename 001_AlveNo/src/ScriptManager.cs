@@ -51,18 +51,18 @@ namespace AlveNo
         /// </summary>
         public static String[] GetScriptNames(Microsoft.Office.Interop.Excel.Workbook curWb)
         {
-            String[] retl = null;
+            String[] names = null;
             lock (managerLock)
             {
                 if (scriptData.ContainsKey(curWb))
                 {
                     MetaScript[] scriptDat = scriptData[curWb];
-                    retl = new String[scriptDat.Length];
+                    names = new String[scriptDat.Length];
                     for (int i = 0; i < scriptDat.Length; i++)
-                        retl[i] = scriptDat[i].name;
+                        names[i] = scriptDat[i].name;
                 }
             }
-            return retl;
+            return names;
         }
         /// <summary>
         /// Looks up by display name, so a name with a counter suffix must be passed with that
@@ -70,7 +70,7 @@ namespace AlveNo
         /// </summary>
         public static string GetScriptPath(Microsoft.Office.Interop.Excel.Workbook curWb, String scriptName)
         {
-            String retl = null;
+            String path = null;
             lock (managerLock)
             {
                 if (scriptData.ContainsKey(curWb))
@@ -78,10 +78,10 @@ namespace AlveNo
                     MetaScript[] scriptDat = scriptData[curWb];
                     int index = FindNameInMeta(scriptDat, scriptName);
                     if (index > -1)
-                        retl = scriptDat[index].path;
+                        path = scriptDat[index].path;
                 }
             }
-            return retl;
+            return path;
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace AlveNo
         /// </summary>
         public static bool AddScript(Microsoft.Office.Interop.Excel.Workbook curWb, String path)
         {
-            bool retb = false;
+            bool added = false;
             MetaScript[] scriptDat;
             lock (managerLock)
             {
@@ -128,7 +128,7 @@ namespace AlveNo
                     newDat[newDat.Length - 1].name = name;
                     newDat[newDat.Length - 1].path = path;
                     scriptData[curWb] = newDat;
-                    retb = true;
+                    added = true;
 
                     // Only an entry whose final name is exactly functions.py is registered, so a
                     // suffixed "functions.py (1)" is not.
@@ -138,7 +138,7 @@ namespace AlveNo
                     }
                 }
             }
-            return retb;
+            return added;
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace AlveNo
             this.ctrlSocket = ctrlSocket;
             this.execSocket = execSocket;
             this.db = db;
-            this.defaulWorksheetName = defaultWorksheet;
+            this.defaultWorksheetName = defaultWorksheet;
 
             //build map of processing functions
             CmdProcessor[] cmdProcessorsTemp = {
@@ -75,7 +75,7 @@ namespace AlveNo
         private const int WRITEBUFFERSIZE = 65536;
 
         private Dictionary<String, CmdProcessor> jsonCmdProcessors;
-        private String defaulWorksheetName;
+        private String defaultWorksheetName;
 
         private Socket ctrlSocket;
         private Socket execSocket;
@@ -129,7 +129,7 @@ namespace AlveNo
                 //if user does not designate a worksheetname -> decide this by default WS
                 if (cmd.worksheetName == null || cmd.worksheetName.Equals(""))
                 {
-                    cmd.worksheetName = defaulWorksheetName;                                                                            
+                    cmd.worksheetName = defaultWorksheetName;                                                                            
                 }
 
                 //dispatch to correct processor
@@ -225,7 +225,7 @@ namespace AlveNo
             Int32 length = 0;
             if (db.containsWorksheet(cmd.worksheetName))
             {
-                defaulWorksheetName = cmd.worksheetName;
+                defaultWorksheetName = cmd.worksheetName;
                 length = RESPONSER.MarshallOk(ref execWriteBuffer);
             }
             else
@@ -372,7 +372,7 @@ namespace AlveNo
             Boolean success = false;
 
             //cmd.numbers[0] represents font style numeric value
-            //cmd.numbers[1] represents boolean (underline) value
+            //cmd.numbers[1] turns those styles on (1) or off
             success = db.setFontStyle(cmd.y, cmd.x, cmd.worksheetName, cmd.numbers[0], (cmd.numbers[1] == 1));
 
             if (success)

@@ -82,7 +82,7 @@ namespace AlveNo
             // The Python server is killed before the sockets are closed.
             StopUDFServer();
 
-            isDebug("in ~xllconnector");
+            debugLog("in ~xllconnector");
 
             // Closing a socket makes any Accept or Receive blocked on it in a listener thread
             // throw, and the empty catch blocks there end those loops.
@@ -110,7 +110,7 @@ namespace AlveNo
                 udfHeartbeat.Close();
             }
 
-            isDebug("done with ~");
+            debugLog("done with ~");
         }
 
         void listenForUdfServerConnection() {
@@ -326,7 +326,7 @@ namespace AlveNo
             // including 0 when the peer has closed; callers then throw on the null.
             int recv = sock.Receive(bytes);
             if (recv == 4) {
-                isDebug("bytes received = " + recv.ToString());
+                debugLog("bytes received = " + recv.ToString());
                 // parse msg
                 int len = (bytes[0] | (bytes[1] << 8) | (bytes[2] << 16) | (bytes[3] << 24));
                 // Bytes are read low byte first: 2C 01 00 00 gives 0x12C = 300. A set top bit
@@ -349,7 +349,7 @@ namespace AlveNo
                 if (recvData.Length != len) { throw new System.Exception(); }
 
                 var data = System.Text.Encoding.UTF8.GetString(recvData, 0, recvData.Length);
-                isDebug("received " + data);
+                debugLog("received " + data);
 
                 retMsg = JsonConvert.DeserializeObject<Dictionary<String, String>>(data);
             }
@@ -367,7 +367,7 @@ namespace AlveNo
             int sent;
             lock (sock) sent = sock.Send(msgBytes);
             if (sent != msgBytes.Length) { throw new System.Exception(); }
-            isDebug("sent " + sent.ToString());
+            debugLog("sent " + sent.ToString());
         }
 
         byte[] marshallJson(Dictionary<String, String> obj) {
@@ -473,7 +473,7 @@ namespace AlveNo
             sendMsg(udfSock, r2);
         }
 
-        void isDebug(String debugStr) {
+        void debugLog(String debugStr) {
         }
 
         public static void LoadXLLAsync() {
