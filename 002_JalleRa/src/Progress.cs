@@ -59,9 +59,7 @@ namespace JalleRa
             // cannot end the installation thread.
             try
             {
-                int foo = part * this.progressBar1.Maximum;
-                foo /= 9;
-                this.progressBar1.Value = foo;
+                this.progressBar1.Value = part * this.progressBar1.Maximum / 9;
             }
             catch (Exception ex)
             {
@@ -618,22 +616,22 @@ namespace JalleRa
         /// </summary>
         private bool hasPython27()
         {
-            bool rez = false;
+            bool result = false;
             try
             {
                 string pyPath = getPythonPath();
 
                 if (pyPath == null || pyPath == "")
-                    rez = false;
-                else rez = true;
+                    result = false;
+                else result = true;
             }
             catch (Exception e)
             {
                 State.LOG("hasPython: " + e.ToString());
-                rez = false;
+                result = false;
             }
 
-            return rez;
+            return result;
         }
 
         /// <summary>
@@ -758,8 +756,7 @@ namespace JalleRa
                 try
                 {
                     OperatingSystem osi = Environment.OSVersion;
-                    int fuu = osi.Version.Major;
-                    oStrWin = fuu.ToString() + "." + osi.Version.Minor.ToString();
+                    oStrWin = osi.Version.Major.ToString() + "." + osi.Version.Minor.ToString();
                 }
                 catch (Exception)
                 {
@@ -769,21 +766,21 @@ namespace JalleRa
                 {//collect office versions
                     try
                     {
-                        RegistryKey zexcel;
-                        zexcel = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\9.0\", false);
-                        if (zexcel != null)
+                        RegistryKey officeKey;
+                        officeKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\9.0\", false);
+                        if (officeKey != null)
                             oStrOffice += "2000_";
-                        zexcel = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\10.0\", false);
-                        if (zexcel != null)
+                        officeKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\10.0\", false);
+                        if (officeKey != null)
                             oStrOffice += "XP_";
-                        zexcel = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\11.0\", false);
-                        if (zexcel != null)
+                        officeKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\11.0\", false);
+                        if (officeKey != null)
                             oStrOffice += "2003_";
-                        zexcel = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\12.0\", false);
-                        if (zexcel != null)
+                        officeKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\12.0\", false);
+                        if (officeKey != null)
                             oStrOffice += "2007_";
-                        zexcel = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\14.0\", false);
-                        if (zexcel != null)
+                        officeKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\14.0\", false);
+                        if (officeKey != null)
                             oStrOffice += "2010_";
                     }
                     catch (Exception)
@@ -799,7 +796,7 @@ namespace JalleRa
             {
                 var req = System.Net.WebRequest.Create(State.REQURL +
                     "id=" + State.USERID + "&" +
-                    "win=" + oStrWin.ToString() + "&office=" + oStrOffice + "&autoUpdate=" + State.checkUpdates
+                    "win=" + oStrWin + "&office=" + oStrOffice + "&autoUpdate=" + State.checkUpdates
                     + "&version=" + State.GetVersionNumber()
                     + "&prev=" + State.GetPreviousVersion()
                     );
@@ -855,18 +852,18 @@ namespace JalleRa
                 {
                     State.LOG("Windows XP");
                     //XP. have office
-                    RegistryKey foo = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\12.0\", false);
-                    if (foo != null)
+                    RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Office\12.0\", false);
+                    if (key != null)
                     {
-                        foo.Close();
+                        key.Close();
                         // now if does not have 3.5
-                        foo = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\NET Framework Setup\NDP\v3.5\", false);
-                        if (foo == null)
+                        key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\NET Framework Setup\NDP\v3.5\", false);
+                        if (key == null)
                         {
                             needNet = true;
                         }
 
-                        if (foo != null) foo.Close();
+                        if (key != null) key.Close();
                     }
                 }
 
