@@ -492,7 +492,7 @@ namespace AlveNo
                 // 65 is the character code of A; each new letter is put in front, so the name is
                 // built from the rightmost letter.
                 columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-                dividend = (int)((dividend - modulo) / 26);
+                dividend = (dividend - modulo) / 26;
             }
             return columnName; 
         }

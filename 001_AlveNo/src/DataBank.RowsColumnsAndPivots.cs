@@ -326,9 +326,7 @@ namespace AlveNo
                         success = true;
                         foreach (Excel.PivotTable table in tables)
                         {
-
-                            Boolean refreshResult = table.RefreshTable();
-                            if (refreshResult == false)
+                            if (table.RefreshTable() == false)
                             {
                                 success = false;
                             }

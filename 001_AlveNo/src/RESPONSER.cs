@@ -35,7 +35,7 @@ namespace AlveNo
         private static void WriteString(BinaryWriter writer, String s)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(s ?? "");
-            writer.Write((Int32)bytes.Length);
+            writer.Write(bytes.Length);
             writer.Write(bytes);
         }
 
@@ -61,11 +61,11 @@ namespace AlveNo
         {
             return Marshall(ref buf, RESPONSETYPE.NAMEDRANGE, w =>
             {
-                w.Write((Int32)cells.GetLength(0));
+                w.Write(cells.GetLength(0));
                 for (int i = 0; i < cells.GetLength(0); i++)
                 {
-                    w.Write((Int32)cells[i, 0]);
-                    w.Write((Int32)cells[i, 1]);
+                    w.Write(cells[i, 0]);
+                    w.Write(cells[i, 1]);
                 }
             });
         }
@@ -74,7 +74,7 @@ namespace AlveNo
         {
             return Marshall(ref buf, RESPONSETYPE.WORKSHEETLIST, w =>
             {
-                w.Write((Int32)worksheets.Length);
+                w.Write(worksheets.Length);
                 foreach (String name in worksheets)
                     WriteString(w, name);
             });

@@ -15,7 +15,7 @@ namespace AlveNo
             this.defaultWorksheetName = defaultWorksheet;
 
             //build map of processing functions
-            CmdProcessor[] cmdProcessorsTemp = {
+            this.cmdProcessors = new CmdProcessor[] {
                 unrecognizedProcessor,
                 readCellProcessor,
                 writeCellProcessor,
@@ -41,10 +41,9 @@ namespace AlveNo
                 setActiveWorksheetProcessor,
                 jsonCmdProcessor
             };
-            this.cmdProcessors = cmdProcessorsTemp;
 
             //build map of json command processors
-            Dictionary<String, CmdProcessor> jsonCmdProcessorsTemp = new Dictionary<String, CmdProcessor> {
+            this.jsonCmdProcessors = new Dictionary<String, CmdProcessor> {
                 {"add_new_sheet", addSheetProcessor},
                 {"remove_sheet", removeSheetProcessor},
                 {"rename_sheet", renameSheetProcessor},
@@ -64,7 +63,6 @@ namespace AlveNo
                 {"remove_rows_batched", removeRowsBatchedProcessor},
                 {"remove_cols_batched", removeColsBatchedProcessor}
             };
-            this.jsonCmdProcessors = jsonCmdProcessorsTemp;
         }
 
         private CmdProcessor[] cmdProcessors;

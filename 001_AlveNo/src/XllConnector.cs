@@ -175,8 +175,7 @@ namespace AlveNo
                     Dictionary<String, String> cmd = receiveMsg(udfHeartbeat);
                     Dictionary<String, String> resp = new Dictionary<string, string>();
                     resp.Add("beat", "ok");
-                    Socket sock = udfHeartbeat;
-                    sendMsg(sock, resp);
+                    sendMsg(udfHeartbeat, resp);
                     cntr += 1;
                 }
             } catch (Exception e) { }
@@ -287,7 +286,7 @@ namespace AlveNo
             // Requires an "error" key, because a missing key makes the indexer throw and that ends
             // the reload loop. MessageBox.Show blocks this thread until it is dismissed, so the
             // reply is sent only after that.
-            string errtext = (string)args["error"];
+            string errtext = args["error"];
             System.Windows.Forms.MessageBox.Show("Error in python code: " + errtext);
 
             return resp;
@@ -339,7 +338,7 @@ namespace AlveNo
                 // 3616. Each Receive may return less, and the loop absorbs that.
                 Byte[] chunk = new Byte[Math.Min(len, 8192)];
                 while (received.Length < len) {
-                    int toRead = (int)Math.Min((long)chunk.Length, len - received.Length);
+                    int toRead = (int)Math.Min(chunk.Length, len - received.Length);
                     recv = sock.Receive(chunk, 0, toRead, SocketFlags.None);
                     // Zero means the peer closed mid-message.
                     if (recv <= 0) { throw new System.Exception(); }

@@ -455,8 +455,7 @@ namespace JalleRa
                     Directory.CreateDirectory(dest + @"\33");
                 copyResDir("AlveNoPython", dest);
 
-                string destExamples = State.evreRelRoot + @"\examples";
-                copyResDir("examples", destExamples);
+                copyResDir("examples", State.evreRelRoot + @"\examples");
 
                 copyResDir("xlls", State.evreRelRoot + @"\xlls");
                 
