@@ -372,23 +372,23 @@ namespace AlveNo
         byte[] marshallJson(Dictionary<String, String> obj) {
             string jsonStr = JsonConvert.SerializeObject(obj);
 
-            var b = System.Text.Encoding.UTF8.GetBytes(jsonStr);
-            int length = b.Length;
+            var body = System.Text.Encoding.UTF8.GetBytes(jsonStr);
+            int length = body.Length;
 
             // The frame layout matches receiveMsg: four length bytes, low byte first, then the
             // UTF-8 body. The length counts bytes, not characters, so "é" adds two.
-            byte[] bb = new byte[length + 4];
-            bb[0] = (byte)(length & 0xFF);
-            bb[1] = (byte)((length >> 8) & 0xFF);
-            bb[2] = (byte)((length >> 16) & 0xFF);
-            bb[3] = (byte)((length >> 24) & 0xFF);
+            byte[] frame = new byte[length + 4];
+            frame[0] = (byte)(length & 0xFF);
+            frame[1] = (byte)((length >> 8) & 0xFF);
+            frame[2] = (byte)((length >> 16) & 0xFF);
+            frame[3] = (byte)((length >> 24) & 0xFF);
 
             for (int ii = 0; ii < length; ++ii) {
-                bb[ii + 4] = b[ii];
+                frame[ii + 4] = body[ii];
             }
 
 
-            return bb;
+            return frame;
         }
 
         /// <summary>
